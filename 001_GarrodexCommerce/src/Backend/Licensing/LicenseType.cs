@@ -1,0 +1,10 @@
+using System.Reflection;
+
+namespace Garrodex.Commerce.Backend.Licensing
+{
+    [Obfuscation(Feature = "renaming", ApplyToMembers = false, Exclude = true)]
+    public enum LicenseType
+    {
+       InstanceKeyXml
+    }
+}

@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace SAPHub.Results;
+
+public class AnnotatedListResult<T>
+{
+    public ResultType ResultType { get; set; }
+    
+    /// <summary>
+    /// Each annotation entry is written as a top-level property next to resultType and values.
+    /// </summary>
+    [JsonExtensionData]
+    public IDictionary<string, object> Annotations { get; set; }
+
+    public IEnumerable<T> Values { get; set; }
+}

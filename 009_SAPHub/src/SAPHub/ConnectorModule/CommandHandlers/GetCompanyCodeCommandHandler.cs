@@ -1,0 +1,44 @@
+using System.Linq;
+using Garrodex.YaNco;
+using LanguageExt;
+using CalmeRia.Messages;
+using Rebus.Bus;
+using static Garrodex.YaNco.FunctionalFunctionsExtensions;
+
+namespace SAPHub.ConnectorModule.CommandHandlers
+{
+    public class GetCompanyCodeCommandHandler: OperationHandler<GetCompanyCodeCommand>
+    {
+        private readonly IRfcContext _rfcContext;
+
+        public GetCompanyCodeCommandHandler(IBus bus, IRfcContext rfcContext) : base(bus)
+        {
+            _rfcContext = rfcContext;
+        }
+
+        /// <summary>
+        /// Reads the detail structure of one company code. The result is a one-element array
+        /// holding the controlling area and the company code.
+        /// </summary>
+        public override EitherAsync<LanguageExt.Common.Error, object[]> HandleOperation(GetCompanyCodeCommand message)
+        {
+            return _rfcContext
+                .CallFunction("BAPI_COMPANYCODE_GETDETAIL",
+                    function => function.SetField("COMPANYCODEID", message.CompanyCode), function =>
+                        function.MapStructure("COMPANYCODE_DETAIL", detailStructure =>
+                        {
+                            // The query over the two field reads is all-or-nothing: if either read
+                            // fails, the whole call ends as Left and no row is returned.
+                            var getDetail = from prtnr in detailStructure.GetField<string>("CO_AREA")
+                                from bukrs in detailStructure.GetField<string>("COMP_CODE")
+                                select new object[]
+                                {
+                                    new {prtnr, bukrs}
+                                };
+                            return getDetail;
+                        }))
+                .MapLeft(e=>e.Error);
+        }
+
+    }
+}
