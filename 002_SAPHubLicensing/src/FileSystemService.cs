@@ -11,8 +11,9 @@ class FileSystemService : IFileSystemService
     public string GetDataPath()
     {
         // The data folder sits under the machine-wide application data folder, so it is shared by
-        // all users on the machine.
-        var appPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Garrodex\SAPHub\\CalmeRia");
+        // all users on the machine. SAPHUB_DATA_PATH, when set, names another data folder.
+        var appPath = Environment.GetEnvironmentVariable("SAPHUB_DATA_PATH") ??
+                      Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Garrodex", "SAPHub", "CalmeRia");
 
         if(Directory.Exists(appPath))
             return appPath;

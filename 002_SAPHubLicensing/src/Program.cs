@@ -14,7 +14,7 @@ namespace SAPHub.Licensing;
 /// </summary>
 internal class Program
 {
-    private static async Task<int> Main(string[] args)
+    internal static async Task<int> Main(string[] args)
     {
         var rootCommand = new RootCommand("");
         rootCommand.AddCommand(new GetLicensesCommand());

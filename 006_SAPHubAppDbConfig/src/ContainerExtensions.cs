@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using SimpleInjector;
 using SimpleInjector.Integration.ServiceCollection;
 using SAPHub.AppDb.Sqlite;
 using SAPHub.AppDb.SqlServer;
@@ -23,10 +24,14 @@ public static class ContainerExtensions
 			// created; this overwrites any configured value.
 			appDataOptions.Migrate = true;
 			options.RegisterSqliteAppData(connectionString);
+			// Added after the keep-alive service, so the in-memory database is held open before its
+			// schema is created.
+			if (appDataOptions.Migrate) options.AddHostedService<AppDataSchemaService>();
 			return options;
 		}
 
 		options.RegisterSqlServerAppData(appDataOptions.ConnectionString);
+		if (appDataOptions.Migrate) options.AddHostedService<AppDataSchemaService>();
 		return options;
 	}
 }

@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using SAPHub.AppDb.Sqlite;
 using SAPHub.Sqlite;
 using SimpleInjector;
+using SimpleInjector.Integration.ServiceCollection;
 
 namespace SAPHub.AppDb.Sqlite;
 

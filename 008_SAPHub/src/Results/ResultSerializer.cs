@@ -36,7 +36,7 @@ public class ResultSerializer : IResultSerializer
         {
             switch (command.AcceptedFormat.Value)
             {
-                case AcceptedFormat.Basic:
+                case AcceptedFormat.List:
                     return SerializeToJsonArray(stream, result, cancellationToken);
                 case AcceptedFormat.Annotated:
                     return SerializeToAnnotatedResult(stream, result, cancellationToken);

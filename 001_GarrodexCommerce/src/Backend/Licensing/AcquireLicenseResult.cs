@@ -10,6 +10,12 @@ namespace Garrodex.Commerce.Backend.Licensing
         LicenseExists,
         NoLicenseAvailable,
         ProductNotFound,
-        CustomerNotFound
+        CustomerNotFound,
+        MercuryLicenseIssued,
+        MercuryLicenseIssuedReplacedOldOne,
+        Failed,
+        CustomerUnknown,
+        NoMoreLicensesAvailable,
+        NoCustomerLicense
     }
 }

@@ -10,6 +10,11 @@ namespace Garrodex.Commerce.Backend.Licensing
         InvalidData,
         InvalidSignature,
         Disabled,
-        Expired
+        Expired,
+        RevokedWithReplacement,
+        Replaced,
+        Replaceable,
+        RevokedWithoutReplacement,
+        NotFound
     }
 }

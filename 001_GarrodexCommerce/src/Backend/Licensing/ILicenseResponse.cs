@@ -1,0 +1,6 @@
+namespace Garrodex.Commerce.Backend.Licensing
+{
+    public interface ILicenseResponse
+    {
+    }
+}

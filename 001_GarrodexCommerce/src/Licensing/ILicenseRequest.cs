@@ -1,0 +1,6 @@
+namespace Garrodex.Commerce.Licensing
+{
+    public interface ILicenseRequest
+    {
+    }
+}

@@ -1,0 +1,14 @@
+namespace CalmeRia.Messages.Notifications;
+
+/// <summary>
+/// A task of a notification or of one of its items, as the API doc's example body sends it.
+/// </summary>
+public class SAPNotificationTask
+{
+    public string? CodeGroup { get; set; }
+    public string? Code { get; set; }
+    public string? Text { get; set; }
+    public string? LongText { get; set; }
+    public DateTime? StartDateTime { get; set; }
+    public DateTime? EndDateTime { get; set; }
+}
