@@ -6,7 +6,6 @@ using SAPHub.ApiModule;
 using Garrodex.Hosuto.Modules.Hosting;
 using Garrodex.Hosuto.SimpleInjector.Hosting;
 using SAPHub.ControllerModule;
-using SAPHub.UIModule;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

@@ -50,6 +50,7 @@ namespace Garrodex.Rebus.Configuration
         {
             container.Options.DefaultScopedLifestyle ??= new AsyncScopedLifestyle();
             container.RegisterSingleton(() => configure(global::Rebus.Config.Configure.With(new SimpleInjectorHandlerActivator(container))
+                .Logging(l => l.Console(global::Rebus.Logging.LogLevel.Warn))
                 .DataBus(_ => { })));
             container.Register(() => MessageContext.Current, Lifestyle.Transient);
             container.RegisterSingleton<ITaskMessaging, TaskMessaging>();

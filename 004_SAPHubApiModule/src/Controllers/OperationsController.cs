@@ -396,7 +396,7 @@ namespace SAPHub.ApiModule.Controllers
                     {
                         opResult.Result = pageResult;
                     }
-                    else if (opModel.ResultDataType is SAPHub.Results.ResultType.TableData or SAPHub.Results.ResultType.AnnotatedTableData &&
+                    else if (opModel.ResultDataType is SAPHub.Results.ResultType.ListResult or SAPHub.Results.ResultType.QueryResult &&
                              opResult.Result.AsObject().TryGetPropertyValue("values", out var valueResults) &&
                              valueResults != null)
                     {

@@ -9,8 +9,9 @@ using Microsoft.Extensions.Logging;
 using CalmeRia.Messages.Employees;
 using SAPHub.AppDb;
 using SAPHub.AppDb.Model;
-using SAPHub.AppDb.Specifications.EmployeeSpecs;
-using SAPHub.AppDb.Specifications.OrgUnitSpecs;
+using SAPHub.MessageBus;
+using static SAPHub.AppDb.Specifications.EmployeeSpecs;
+using static SAPHub.AppDb.Specifications.OrgUnitSpecs;
 using SAPHub.Results;
 using static LanguageExt.Prelude;
 

@@ -4,8 +4,8 @@ using LanguageExt.Common;
 using CalmeRia.Messages.Employees;
 using SAPHub.AppDb;
 using SAPHub.AppDb.Model;
-using SAPHub.AppDb.Specifications.EmployeeSpecs;
-using SAPHub.AppDb.Specifications.OrgUnitSpecs;
+using static SAPHub.AppDb.Specifications.EmployeeSpecs;
+using static SAPHub.AppDb.Specifications.OrgUnitSpecs;
 using SAPHub.MessageBus;
 using SAPHub.Results;
 

@@ -56,7 +56,7 @@ internal class HRObjectUpdateEventHandler : IHandleMessages<CalmeRia.Messages.No
             {
                 _logger.LogWarning("Discarding test HR update for object {objectType}/{objectId}",
                     updateRecord.ObjectType, updateRecord.ObjectId);
-                break;
+                continue;
             }
 
             if (updateRecord.PlanVariant != "01")
@@ -64,7 +64,7 @@ internal class HRObjectUpdateEventHandler : IHandleMessages<CalmeRia.Messages.No
                 _logger.LogWarning(
                     "Discarding Plan variant {variant} HR update for object {objectType}/{objectId} - only plan variant 01 is supported.",
                     updateRecord.PlanVariant, updateRecord.ObjectType, updateRecord.ObjectId);
-                break;
+                continue;
             }
 
             // "P" records update an employee and "O" records update an org unit. Any other object
@@ -157,6 +157,8 @@ internal class HRObjectUpdateEventHandler : IHandleMessages<CalmeRia.Messages.No
                     continue;
             }
         }
+
+        await _appData.SaveChangesAsync(cancellationToken);
     }
 
     /// <summary>

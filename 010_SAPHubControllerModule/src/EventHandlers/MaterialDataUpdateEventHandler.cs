@@ -42,7 +42,6 @@ internal class MaterialDataUpdateEventHandler : IHandleMessages<CalmeRia.Message
             {
                 material = new MaterialMaster() { MaterialNo = record.MaterialNo };
                 await _repository.AddAsync(material);
-                break;
             }
         }
     }
