@@ -24,25 +24,24 @@ namespace Garrodex.Rebus.Configuration
     }
 
     /// <summary>
-    /// One in-memory network and data-bus store shared by every module of the process.
+    /// One in-memory network shared by every module of the process.
     /// </summary>
     public class InMemoryRebusTransportConfigurer : IRebusTransportConfigurer
     {
         public InMemNetwork Network { get; } = new();
-        public InMemDataStore DataStore { get; } = new();
 
         public void Configure(StandardConfigurer<ITransport> transport, string queueName)
-        {
-            transport.UseInMemoryTransport(Network, queueName);
-            transport.OtherService<global::Rebus.DataBus.IDataBusStorage>().StoreInMemory(DataStore);
-        }
+            => transport.UseInMemoryTransport(Network, queueName);
     }
 
     public static class ContainerExtensions
     {
+        /// <summary>The data-bus store that the buses of the process share.</summary>
+        public static InMemDataStore DataBusStore { get; } = new();
+
         /// <summary>
-        /// Registers the bus (configured and started when it is first resolved, its data bus stored
-        /// where the transport configurer says), the current
+        /// Registers the bus (configured and started when it is first resolved, its data bus in the
+        /// process's store), the current
         /// message context and the task messaging; handlers resolve from the container, one scope
         /// per message.
         /// </summary>
@@ -51,7 +50,7 @@ namespace Garrodex.Rebus.Configuration
             container.Options.DefaultScopedLifestyle ??= new AsyncScopedLifestyle();
             container.RegisterSingleton(() => configure(global::Rebus.Config.Configure.With(new SimpleInjectorHandlerActivator(container))
                 .Logging(l => l.Console(global::Rebus.Logging.LogLevel.Warn))
-                .DataBus(_ => { })));
+                .DataBus(d => d.StoreInMemory(DataBusStore))));
             container.Register(() => MessageContext.Current, Lifestyle.Transient);
             container.RegisterSingleton<ITaskMessaging, TaskMessaging>();
             return container;

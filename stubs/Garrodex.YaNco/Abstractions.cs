@@ -1,5 +1,4 @@
 // Stand-in replacement for Garrodex.YaNco: written from this project's callers only; the interfaces and small types the callers name.
-using Garrodex.YaNco.Live;
 using LanguageExt;
 using LanguageExt.Effects.Traits;
 

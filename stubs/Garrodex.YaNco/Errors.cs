@@ -29,7 +29,7 @@ public record RfcError : RfcErrorInfo
 {
     public RfcError(RfcRc code, string message) : base(code, code.ToString(), message) { }
 
-    public Error Error => LanguageExt.Common.Error.New((int)Code, Message);
+    public new Error Error => LanguageExt.Common.Error.New((int)Code, Message);
 
     public static implicit operator Error(RfcError error) => error.Error;
 

@@ -20,6 +20,14 @@ public class CreateSAPNotification : CalmeRiaCommand
     public SAPNotificationItem[]? Items { get; set; }
     public SAPNotificationPartner[]? Partners { get; set; }
     public SAPNotificationTask[]? Tasks { get; set; }
+    public string? SalesOrganisation { get; set; }
+    public string? DistributionChannel { get; set; }
+    public string? AuthorizationGroup { get; set; }
+    public DateTime? NotificationDate { get; set; }
+    public string? OrderType { get; set; }
+    public string? CustomerUnion { get; set; }
+    public string? PlaceOfServiceProcurement { get; set; }
+    public string? CustomerReference { get; set; }
 }
 
 /// <summary>

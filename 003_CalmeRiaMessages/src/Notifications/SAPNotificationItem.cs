@@ -13,4 +13,6 @@ public class SAPNotificationItem
     /// Tasks here belong to this item, separate from the notification-level Tasks.
     /// </summary>
     public SAPNotificationTask[]? Tasks { get; set; }
+    public string? PlaceOfServiceProcurement { get; set; }
+    public string? ObligationGroup { get; set; }
 }

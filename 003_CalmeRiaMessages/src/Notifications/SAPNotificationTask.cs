@@ -11,4 +11,8 @@ public class SAPNotificationTask
     public string? LongText { get; set; }
     public DateTime? StartDateTime { get; set; }
     public DateTime? EndDateTime { get; set; }
+    public string? ObligationGroup { get; set; }
+    public string? DateId { get; set; }
+    public DateTime? StilCompletionDateTime { get; set; }
+    public string? CompletionIndicator { get; set; }
 }

@@ -9,7 +9,8 @@ using Garrodex.Rebus.Operations.Workflow;
 using Garrodex.Rebus;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using SAPHub.Licensing;
+using SAPHub.Bus;
+using SAPHub.Results;
 using Rebus.Config;
 using Rebus.DataBus;
 using Rebus.Handlers;
@@ -30,16 +31,9 @@ namespace SAPHub.ConnectorModule
             
         }
 
-        /// <summary>
-        /// LicenseLoader is registered for both ICanLoadLicense and IYaNcoDataService.
-        /// </summary>
         public void ConfigureServices(IServiceProvider sp, IServiceCollection services)
         {
             services.AddYaNco();
-
-            services.AddSingleton<IFileSystemService, FileSystemService>();
-            services.AddSingleton<ICanLoadLicense, LicenseLoader>();
-            services.AddSingleton<IYaNcoDataService, LicenseLoader>();
         }
 
         public void AddSimpleInjector(SimpleInjectorAddOptions options)
@@ -52,17 +46,22 @@ namespace SAPHub.ConnectorModule
 
         public virtual void ConfigureContainer(IServiceProvider serviceProvider, Container container)
         {
-            // The bus reads from the "messages" queue with workflow support enabled. These options
-            // must stay in place for the "vNext" workflow replies sent by OperationHandler.
+            // The bus reads from the connector queue with workflow support enabled, which keeps the
+            // deferred result replies sent by OperationHandler until they are due.
             container.ConfigureRebus(configurer =>
             {
                 return configurer
-                        .Transport(t => serviceProvider.GetRequiredService<IRebusTransportConfigurer>().Configure(t, "messages"))
+                        .Transport(t => serviceProvider.GetRequiredService<IRebusTransportConfigurer>().Configure(t, QueueNames.SAPConnector))
                         .Options(o => { o.EnableWorkflow(); })
                         .Start();
 
             });
             container.Register<StartBusModuleHandler>();
+            container.Register<IOperationContext, OperationContext>(Lifestyle.Scoped);
+            container.RegisterInstance<IResultSerializer>(new ResultSerializer(Defaults.JsonSerializerOptions));
+            container.RegisterSingleton<SAPConnectionFactory>();
+            container.Register<IRfcContext>(() => new RfcContext(container.GetInstance<SAPConnectionFactory>().CreateConnectionFunc()),
+                Lifestyle.Scoped);
 
             // Scans this assembly for every IHandleMessages implementation, so a new
             // OperationHandler subclass is picked up without its own registration.

@@ -12,16 +12,9 @@ using SAPHub.ConnectorModule.IDocs;
 using SAPHub.Messages;
 using SimpleInjector;
 using Garrodex.YaNco;
-using ErrorHandler = SAPHub.Bus.ErrorHandler;
 using SAPHub.ConnectorModule;
 using Garrodex.Hosuto.HostedServices;
-using SAPHub.ConnectorModule.ABAP;
-using SAPHub.ConnectorModule.SNC;
 using SimpleInjector.Integration.ServiceCollection;
-using Garrodex.YaNco.ABAP;
-using Garrodex.YaNco.Internal;
-using Garrodex.YaNco.SNC;
-using Garrodex.YaNco.Rebus.Ops;
 using SAPHub.Licensing;
 using System.Reflection.Emit;
 using System.Reflection;
@@ -159,7 +152,7 @@ namespace SAPHub.ConnectorModule
     /// <summary>
     /// T gives each system its own closed configuration and module type.
     /// </summary>
-    public class SAPConnectorModule<T>
+    public class SAPConnectorModule<T> : SAPConnectorModule
     {
         private readonly string _systemId;
 
@@ -171,11 +164,7 @@ namespace SAPHub.ConnectorModule
         public void ConfigureServices(IServiceCollection services)
         {
             services.AddYaNco();
-            services.AddSingleton<IFileSystemService, FileSystemService>();
-            // The two registrations of DefaultService give two separate singleton instances, one
-            // per interface, so they share no state.
-            services.AddSingleton<ILicenseValidator, DefaultService>();
-            services.AddSingleton<ILicenseService, DefaultService>();
+            services.AddSingleton<Garrodex.YaNco.ILogger, RfcLoggingAdapter>();
             services.AddSingleton<ITransactionalRfcHandler<Garrodex.YaNco.Live.SAPRfcRuntime>, SimpleInjectorTransactionalRfcHandler>();
             services.AddSingleton<IIDocProcessingQueue, InMemoryIDocProcessingQueue>();
             services.AddSingleton<IBackgroundTaskQueue, BackgroundTaskQueue>();
@@ -185,7 +174,7 @@ namespace SAPHub.ConnectorModule
             services.AddMemoryCache();
         }
 
-        public void AddSimpleInjector(SimpleInjectorAddOptions options)
+        public new void AddSimpleInjector(SimpleInjectorAddOptions options)
         {
             // The generic host starts hosted services in registration order, so keep the bus
             // startup ahead of the IDoc server and the queue loop.

@@ -7,6 +7,8 @@ using LanguageExt.Common;
 using Garrodex.YaNco;
 using Microsoft.Extensions.Configuration;
 using SAPHub.ConnectorModule.Settings;
+using SAPHub.MessageBus;
+using SAPHub.Results;
 
 namespace SAPHub.ConnectorModule.CommandHandlers
 {
@@ -14,12 +16,12 @@ namespace SAPHub.ConnectorModule.CommandHandlers
     /// Handles CreateSAPNotification by opening a notification through one remote function call.
     /// The data layout is chosen per notification type from configuration.
     /// </summary>
-    public class CreateSAPNotificationCommandHandler : OperationHandler<CalmeRia.Messages.CreateSAPNotification>
+    public class CreateSAPNotificationCommandHandler : OperationHandler<CalmeRia.Messages.Notifications.CreateSAPNotification, ListResult<object>, object>
     {
         private readonly IRfcContext rfcContext;
         private readonly IConfiguration configuration;
-        public CreateSAPNotificationCommandHandler(IBus bus, IRfcContext rfcContext, IConfiguration configuration)
-            : base(bus)
+        public CreateSAPNotificationCommandHandler(IOperationContext context, IRfcContext rfcContext, IConfiguration configuration)
+            : base(context)
         {
             this.rfcContext = rfcContext;
             this.configuration = configuration;
@@ -59,22 +61,22 @@ namespace SAPHub.ConnectorModule.CommandHandlers
                 pieces.Add(tempString);
             return pieces;
         }
-        public override EitherAsync<Error, object[]> HandleOperation(CalmeRia.Messages.CreateSAPNotification message)
+        public override EitherAsync<Error, ListResult<object>> HandleOperation(CalmeRia.Messages.Notifications.CreateSAPNotification message, CancellationToken cancellationToken)
         {
             var i = 0;
             var j = 0;
             // A missing item or task list counts as empty.
-            var items = (message.Items ?? Array.Empty<CalmeRia.Messages.SAPNotificationItem>()).Map(item =>
+            var items = (message.Items ?? Array.Empty<CalmeRia.Messages.Notifications.SAPNotificationItem>()).Map(item =>
                     (i: i, j: j, item: item))
                 .ToArray();
 
             var tasks =
-                (message.Tasks ?? Array.Empty<CalmeRia.Messages.SAPNotificationTask>()).Map(task => (i: i, j: j, task: task)).ToArray();
+                (message.Tasks ?? Array.Empty<CalmeRia.Messages.Notifications.SAPNotificationTask>()).Map(task => (i: i, j: j, task: task)).ToArray();
             j = 0;
             // The tasks of all items go into one array. They follow the top-level tasks in
             // ITEMS_EXT_UPDATE.
             var itemsTasks = items
-                .Map(item => item.item.Tasks.Map(task => (i: i, j: j, task: task)).ToArray())
+                .Map(item => (item.item.Tasks ?? Array.Empty<CalmeRia.Messages.Notifications.SAPNotificationTask>()).Map(task => (i: i, j: j, task: task)).ToArray())
                 .ToArray()
                 .Flatten();
 
@@ -90,7 +92,7 @@ namespace SAPHub.ConnectorModule.CommandHandlers
 
             var taskTexts =
                 tasks.Append(itemsTasks)
-                    .SelectMany(task => DevideToPieces(task.task.TaskTextLine ?? string.Empty, 132)
+                    .SelectMany(task => DevideToPieces(task.task.LongText ?? string.Empty, 132)
                         .Select(text => (level: "0", itemIndex: "0", textLine: text)));
 
             // This is enumerated lazily, so the splitting runs when NOTIF_TEXTS is filled.
@@ -99,9 +101,11 @@ namespace SAPHub.ConnectorModule.CommandHandlers
             switch (GetExtensionFormat(message.NotificationType))
             {
                 case ExtensionDataFormat.Default:
-                    return CreateSapNotificationWithAppendStructure(message, longTexts, items, tasks, itemsTasks);
+                    return CreateSapNotificationWithAppendStructure(message, longTexts, items, tasks, itemsTasks)
+                        .Map(values => new ListResult<object>("notification", values));
                 case ExtensionDataFormat.Flattened:
-                    return CreateSapNotificationWithFlattenedStructure(message, longTexts, items, tasks, itemsTasks);
+                    return CreateSapNotificationWithFlattenedStructure(message, longTexts, items, tasks, itemsTasks)
+                        .Map(values => new ListResult<object>("notification", values));
                 default:
                     // GetExtensionFormat returns only the two values handled above, so this branch
                     // is not reached.
@@ -114,11 +118,11 @@ namespace SAPHub.ConnectorModule.CommandHandlers
         /// issued for this layout in this handler.
         /// </summary>
         private EitherAsync<Error, object[]> CreateSapNotificationWithAppendStructure(
-            CalmeRia.Messages.CreateSAPNotification message,
+            CalmeRia.Messages.Notifications.CreateSAPNotification message,
             IEnumerable<(string level, string itemIndex, string textLine)> longTexts,
-            (int i, int j, CalmeRia.Messages.SAPNotificationItem item)[] items,
-            (int i, int j, CalmeRia.Messages.SAPNotificationTask task)[] tasks,
-            (int i, int j, CalmeRia.Messages.SAPNotificationTask task)[] itemTasks)
+            (int i, int j, CalmeRia.Messages.Notifications.SAPNotificationItem item)[] items,
+            (int i, int j, CalmeRia.Messages.Notifications.SAPNotificationTask task)[] tasks,
+            (int i, int j, CalmeRia.Messages.Notifications.SAPNotificationTask task)[] itemTasks)
         {
             // NOTIF_NO is read back from the header structure after the call. MapLeft prefixes any
             // RFC error with the same text in both layouts.
@@ -127,7 +131,7 @@ namespace SAPHub.ConnectorModule.CommandHandlers
                     f => f
                         .SetStructure("NOTIFHEADER_EXPORT", s => s
                             .SetField("NOTIF_TYPE", message.NotificationType)
-                            .SetField("SHORT_TEXT", message.ShortText)
+                            .SetField("SHORT_TEXT", message.Text)
                             .SetField("SALES_ORG", message.SalesOrganisation)
                             .SetField("DISTR_CHAN", message.DistributionChannel)
                             .SetField("DIVISION", message.AuthorizationGroup)
@@ -146,18 +150,18 @@ namespace SAPHub.ConnectorModule.CommandHandlers
                             items,
                             (s, item) =>
                                 from refDocSet in s.SetField("REF_DOC", item.item.PlaceOfServiceProcurement)
-                                from shortTextSet in s.SetField("SHORT_TEXT", item.item.ShortText)
+                                from shortTextSet in s.SetField("SHORT_TEXT", item.item.Text)
                                 from longTextsSet in s.SetField("LONG_TEXTS", item.item.ObligationGroup)
                                 from levelSet in s.SetField("LEVEL", 2)
                                 from itemIndexSet in s.SetField("ITEM_INDEX", item.j)
                                 select s)
                         .SetTable(
                             "NOTIF_PARTNERS_ADD",
-                            (message.Partners ?? Array.Empty<CalmeRia.Messages.SAPNotificationPartner>())
+                            (message.Partners ?? Array.Empty<CalmeRia.Messages.Notifications.SAPNotificationPartner>())
                                 .Where(partner => partner != null),
                             (s, partner) => s
-                                .SetField("PARTNER_ROLE", partner.PartnerFunction)
-                                .SetField("PARTN_NUMB", partner.Partner))
+                                .SetField("PARTNER_ROLE", partner.PartnerRole)
+                                .SetField("PARTN_NUMB", partner.PartnerNo))
                         .SetTable(
                             "NOTIF_TEXTS",
                             longTexts,
@@ -179,11 +183,11 @@ namespace SAPHub.ConnectorModule.CommandHandlers
         /// number, [commit return message]].
         /// </summary>
         private EitherAsync<Error, object[]> CreateSapNotificationWithFlattenedStructure(
-            CalmeRia.Messages.CreateSAPNotification message,
+            CalmeRia.Messages.Notifications.CreateSAPNotification message,
             IEnumerable<(string level, string itemIndex, string textLine)> longTexts,
-            (int i, int j, CalmeRia.Messages.SAPNotificationItem item)[] items,
-            (int i, int j, CalmeRia.Messages.SAPNotificationTask task)[] tasks,
-            (int i, int j, CalmeRia.Messages.SAPNotificationTask task)[] itemTasks)
+            (int i, int j, CalmeRia.Messages.Notifications.SAPNotificationItem item)[] items,
+            (int i, int j, CalmeRia.Messages.Notifications.SAPNotificationTask task)[] tasks,
+            (int i, int j, CalmeRia.Messages.Notifications.SAPNotificationTask task)[] itemTasks)
         {
             // The commit runs only if the creating call succeeded. WAIT "X" makes
             // BAPI_TRANSACTION_COMMIT wait for the update to finish before it returns.
@@ -192,7 +196,7 @@ namespace SAPHub.ConnectorModule.CommandHandlers
                     f => f
                         .SetStructure("NOTIFHEADER_EXPORT", s => s
                             .SetField("NOTIF_TYPE", message.NotificationType)
-                            .SetField("SHORT_TEXT", message.ShortText)
+                            .SetField("SHORT_TEXT", message.Text)
                             .SetField("SALES_ORG", message.SalesOrganisation)
                             .SetField("DISTR_CHAN", message.DistributionChannel)
                             .SetField("DIVISION", message.AuthorizationGroup)
@@ -213,16 +217,16 @@ namespace SAPHub.ConnectorModule.CommandHandlers
                                 from levelSet in s.SetField("LEVEL", 2)
                                 from itemIndexSet in s.SetField("ITEM_INDEX", item.j)
                                 from refDocSet in s.SetField("REF_DOC", item.item.PlaceOfServiceProcurement)
-                                from shortTextSet in s.SetField("SHORT_TEXT", item.item.ShortText)
+                                from shortTextSet in s.SetField("SHORT_TEXT", item.item.Text)
                                 from longTextsSet in s.SetField("LONG_TEXTS", item.item.ObligationGroup)
                                 select s)
                         .SetTable(
                             "NOTIF_PARTNERS_ADD",
-                            (message.Partners ?? Array.Empty<CalmeRia.Messages.SAPNotificationPartner>())
+                            (message.Partners ?? Array.Empty<CalmeRia.Messages.Notifications.SAPNotificationPartner>())
                                 .Where(partner => partner != null),
                             (s, partner) => s
-                                .SetField("PARTNER_ROLE", partner.PartnerFunction)
-                                .SetField("PARTN_NUMB", partner.Partner)
+                                .SetField("PARTNER_ROLE", partner.PartnerRole)
+                                .SetField("PARTN_NUMB", partner.PartnerNo)
                                 .SetField("LANGUP", "D"))
                         .SetTable(
                             "NOTIF_TEXTS",
@@ -277,16 +281,16 @@ namespace SAPHub.ConnectorModule.CommandHandlers
         /// The counter goes to INT_CNT and the index to APO_INDEX; the caller passes j, then i. The
         /// query stops at the first SetField that fails and returns that error.
         /// </summary>
-        private static Either<RfcErrorInfo, Either<RfcErrorInfo, IStructure>> CreateTask(
-            Either<RfcErrorInfo, IStructure> structure,
-            CalmeRia.Messages.SAPNotificationTask task, int counter, int index)
+        private static Either<RfcError, Either<RfcError, IStructure>> CreateTask(
+            Either<RfcError, IStructure> structure,
+            CalmeRia.Messages.Notifications.SAPNotificationTask task, int counter, int index)
         {
             return from counterSet in structure.SetField("INT_CNT", counter)
                    from indexSet in structure.SetField("APO_INDEX", index)
                    from obligationSet in structure.SetField("obligation", task.ObligationGroup)
                    from dateIdSet in structure.SetField("TERMID", task.DateId)
-                   from startSet in structure.SetField("STARTTIME", task.StilStartDateTime)
-                   from endSet in structure.SetField("ENDTIME", task.StilEndDateTime)
+                   from startSet in structure.SetField("STARTTIME", task.StartDateTime)
+                   from endSet in structure.SetField("ENDTIME", task.EndDateTime)
                    from completionSet in structure.SetField("COMPLETETIME", task.StilCompletionDateTime)
                    from doneSet in structure.SetField("DONEINDICATOR", task.CompletionIndicator)
                    select structure;
@@ -296,16 +300,16 @@ namespace SAPHub.ConnectorModule.CommandHandlers
         /// This sets the same fields as CreateTask, but the parameter order is (index, counter).
         /// The caller passes i, then j, so both layouts write i to APO_INDEX and j to INT_CNT.
         /// </summary>
-        private static Either<RfcErrorInfo, Either<RfcErrorInfo, IStructure>> CreateFlattenedTask(
-            Either<RfcErrorInfo, IStructure> structure,
-            CalmeRia.Messages.SAPNotificationTask task, int index, int counter)
+        private static Either<RfcError, Either<RfcError, IStructure>> CreateFlattenedTask(
+            Either<RfcError, IStructure> structure,
+            CalmeRia.Messages.Notifications.SAPNotificationTask task, int index, int counter)
         {
             return from indexSet in structure.SetField("APO_INDEX", index)
                    from counterSet in structure.SetField("INT_CNT", counter)
                    from obligationSet in structure.SetField("obligation", task.ObligationGroup)
                    from dateIdSet in structure.SetField("TERMID", task.DateId)
-                   from startSet in structure.SetField("STARTTIME", task.StilStartDateTime)
-                   from endSet in structure.SetField("ENDTIME", task.StilEndDateTime)
+                   from startSet in structure.SetField("STARTTIME", task.StartDateTime)
+                   from endSet in structure.SetField("ENDTIME", task.EndDateTime)
                    from completionSet in structure.SetField("COMPLETETIME", task.StilCompletionDateTime)
                    from doneSet in structure.SetField("DONEINDICATOR", task.CompletionIndicator)
                    select structure;

@@ -2,16 +2,18 @@ using System.Linq;
 using Garrodex.YaNco;
 using LanguageExt;
 using CalmeRia.Messages;
+using CalmeRia.Messages.OrgModels;
+using SAPHub.MessageBus;
 using Rebus.Bus;
 using static Garrodex.YaNco.FunctionalFunctionsExtensions;
 
 namespace SAPHub.ConnectorModule.CommandHandlers
 {
-    public class GetCompanyCodeCommandHandler: OperationHandler<GetCompanyCodeCommand>
+    public class GetCompanyCodeCommandHandler: OperationHandler<GetCompanyCodeCommand, SingleResult<object>, object>
     {
         private readonly IRfcContext _rfcContext;
 
-        public GetCompanyCodeCommandHandler(IBus bus, IRfcContext rfcContext) : base(bus)
+        public GetCompanyCodeCommandHandler(IOperationContext context, IRfcContext rfcContext) : base(context)
         {
             _rfcContext = rfcContext;
         }
@@ -20,11 +22,11 @@ namespace SAPHub.ConnectorModule.CommandHandlers
         /// Reads the detail structure of one company code. The result is a one-element array
         /// holding the controlling area and the company code.
         /// </summary>
-        public override EitherAsync<LanguageExt.Common.Error, object[]> HandleOperation(GetCompanyCodeCommand message)
+        public override EitherAsync<LanguageExt.Common.Error, SingleResult<object>> HandleOperation(GetCompanyCodeCommand message, CancellationToken cancellationToken)
         {
             return _rfcContext
                 .CallFunction("BAPI_COMPANYCODE_GETDETAIL",
-                    function => function.SetField("COMPANYCODEID", message.CompanyCode), function =>
+                    function => function.SetField("COMPANYCODEID", message.Code), function =>
                         function.MapStructure("COMPANYCODE_DETAIL", detailStructure =>
                         {
                             // The query over the two field reads is all-or-nothing: if either read
@@ -37,7 +39,8 @@ namespace SAPHub.ConnectorModule.CommandHandlers
                                 };
                             return getDetail;
                         }))
-                .MapLeft(e=>e.Error);
+                .MapLeft(e=>e.Error)
+                .Map(d => new SingleResult<object>("companyCode", d.Single()));
         }
 
     }

@@ -2,16 +2,19 @@ using System.Linq;
 using Garrodex.YaNco;
 using LanguageExt;
 using CalmeRia.Messages;
+using CalmeRia.Messages.OrgModels;
+using SAPHub.MessageBus;
+using SAPHub.Results;
 using Rebus.Bus;
 using static Garrodex.YaNco.FunctionalFunctionsExtensions;
 
 namespace SAPHub.ConnectorModule.CommandHandlers
 {
-    public class GetCompanyCodesCommandHandler: OperationHandler<GetCompanyCodesCommand>
+    public class GetCompanyCodesCommandHandler: OperationHandler<GetCompanyCodesCommand, ListResult<CompanyCodeData>, CompanyCodeData>
     {
         private readonly IRfcContext _rfcContext;
 
-        public GetCompanyCodesCommandHandler(IBus bus, IRfcContext rfcContext) : base(bus)
+        public GetCompanyCodesCommandHandler(IOperationContext context, IRfcContext rfcContext) : base(context)
         {
             _rfcContext = rfcContext;
         }
@@ -20,7 +23,7 @@ namespace SAPHub.ConnectorModule.CommandHandlers
         /// Returns one CompanyCodeData per row of COMPANYCODE_LIST. An empty table gives an empty
         /// array, not an error.
         /// </summary>
-        public override EitherAsync<LanguageExt.Common.Error, object[]> HandleOperation(GetCompanyCodesCommand message)
+        public override EitherAsync<LanguageExt.Common.Error, ListResult<CompanyCodeData>> HandleOperation(GetCompanyCodesCommand message, CancellationToken cancellationToken)
         {
             return _rfcContext
                 .CallFunction("BAPI_COMPANYCODE_GETLIST",
@@ -34,7 +37,7 @@ namespace SAPHub.ConnectorModule.CommandHandlers
                             select new CompanyCodeData { Code = code, Name = name });
                     })
                 .MapLeft(e => e.Error)
-                .Map(d => d.ToArray<object>());
+                .Map(d => new ListResult<CompanyCodeData>("companyCodeList", d));
         }
     }
 }
