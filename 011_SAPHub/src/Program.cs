@@ -31,7 +31,7 @@ namespace SAPHub
                 .Build();
 
             Log.Logger = new LoggerConfiguration()
-                .ReadFrom.Configuration(config: loggerConfig)
+                .ReadFrom.Configuration(configuration: loggerConfig)
                 .CreateBootstrapLogger();
 
             // Assembly.Location is the file on disk; ProductVersion comes from that file's version

@@ -74,9 +74,11 @@ namespace Garrodex.Hosuto.Modules.Hosting
             var builder = new HostBuilder()
                 .UseContentRoot(environment.ContentRootPath)
                 .UseEnvironment(environment.EnvironmentName)
+                .UseSetting(HostDefaults.ApplicationKey, environment.ApplicationName)
                 .ConfigureAppConfiguration(c => c.AddConfiguration(configuration))
                 .ConfigureServices((context, moduleServices) =>
                 {
+                    moduleServices.AddSingleton<IHostLifetime, ModuleLifetime>();
                     moduleServices.AddSingleton(loggerFactory);
                     moduleServices.AddLogging();
                     moduleServices.AddSingleton(container);
@@ -98,8 +100,22 @@ namespace Garrodex.Hosuto.Modules.Hosting
             return host;
         }
 
+        /// <summary>A module's host starts and stops with the process's host, not on its own.</summary>
+        private class ModuleLifetime : IHostLifetime
+        {
+            public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+            public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        }
+
+        /// <summary>The module's method of that name declared closest to its own type.</summary>
         private static MethodInfo FindMethod(object module, string name)
-            => module.GetType().GetMethod(name, BindingFlags.Public | BindingFlags.Instance);
+            => module.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                .Where(m => m.Name == name)
+                .OrderBy(m => Enumerable.Range(0, 20).TakeWhile(i => Ancestor(module.GetType(), i) != m.DeclaringType).Count())
+                .FirstOrDefault();
+
+        private static Type Ancestor(Type type, int generations)
+            => generations == 0 || type is null ? type : Ancestor(type.BaseType, generations - 1);
 
         private static void Invoke(object module, string name, IServiceProvider services, params object[] available)
         {

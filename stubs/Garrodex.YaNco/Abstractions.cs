@@ -65,7 +65,6 @@ public interface IRfcContext : IDisposable
         Func<Either<RfcError, IFunction>, Either<RfcError, TResult>> Output);
 }
 
-/// <summary>The four callbacks of a transactional RFC (tRFC) call.</summary>
 public interface ITransactionalRfcHandler<RT> where RT : struct, HasCancel<RT>
 {
     Eff<RT, RfcRc> OnCheck(IRfcHandle rfcHandle, string transactionId);
@@ -84,5 +83,4 @@ public enum RfcServerState { Initial, Starting, Running, Broken, Stopping, Stopp
 
 public record RfcServerStateChange(RfcServerState OldState, RfcServerState NewState);
 
-/// <summary>Attributes of the connection an error was raised on.</summary>
 public record ConnectionAttributes(string SystemId);

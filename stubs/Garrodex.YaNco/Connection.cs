@@ -1,4 +1,4 @@
-// Stand-in replacement for Garrodex.YaNco: written from this project's callers only; client connections (to the SAP stand-in), RFC context and AddYaNco.
+// Stand-in replacement for Garrodex.YaNco: written from this project's callers only; connections (to the SAP stand-in), RfcContext, AddYaNco.
 using Garrodex.YaNco.Live;
 using Garrodex.YaNco.StandIn;
 using Garrodex.YaNco.TypeMapping;
@@ -9,14 +9,13 @@ using static LanguageExt.Prelude;
 
 namespace Garrodex.YaNco;
 
-/// <summary>Builds the function that opens connections; the settings choose the SAP stand-in (see SapStandIn's keys).</summary>
+/// <summary>Builds the function that opens connections; the settings choose the SAP stand-in (SapStandIn's keys).</summary>
 public class ConnectionBuilder
 {
     private readonly IReadOnlyDictionary<string, string> _settings;
     private Action<RfcRuntimeConfigurer<SAPRfcRuntime>> _configureRuntime;
 
-    public ConnectionBuilder(IReadOnlyDictionary<string, string> settings) =>
-        _settings = settings.ToDictionary(kv => kv.Key, kv => kv.Value);
+    public ConnectionBuilder(IReadOnlyDictionary<string, string> settings) => _settings = new Dictionary<string, string>(settings);
 
     public ConnectionBuilder ConfigureRuntime(Action<RfcRuntimeConfigurer<SAPRfcRuntime>> configure)
     {
@@ -31,16 +30,10 @@ public class ConnectionBuilder
     }
 
     internal static Either<RfcError, IConnection> Open(IReadOnlyDictionary<string, string> settings, SAPRfcRuntimeSettings runtime) =>
-        SapStandIn.For(settings)
-            .Map(standIn => (IConnection)new StandInConnection(standIn, runtime))
-            .MapLeft(e =>
-            {
-                runtime.Logger.LogError("opening connection failed", new RfcErrorInfo(e.Code, e.Key, e.Message));
-                return e;
-            });
+        StandInConnection.Logged(runtime, SapStandIn.For(settings).Map(s => (IConnection)new StandInConnection(s, runtime)));
 }
 
-/// <summary>A session on the SAP stand-in. Work it leaves pending (notifications) is committed by BAPI_TRANSACTION_COMMIT on the same session.</summary>
+/// <summary>A session on the stand-in; BAPI_TRANSACTION_COMMIT commits what ZMCF_SD_MIGO_SHD_AUFNR left pending in the same session.</summary>
 internal sealed class StandInConnection : IConnection, IRfcHandle
 {
     private readonly SapStandIn _standIn;
@@ -49,48 +42,44 @@ internal sealed class StandInConnection : IConnection, IRfcHandle
 
     public StandInConnection(SapStandIn standIn, SAPRfcRuntimeSettings runtime)
     {
-        _standIn = standIn;
-        _runtime = runtime;
-        _runtime.Logger.LogDebug("connection opened", SessionId);
+        (_standIn, _runtime) = (standIn, runtime);
+        _runtime.Logger?.LogDebug("connection opened", SessionId);
     }
 
     public string SessionId { get; } = Guid.NewGuid().ToString("N");
-    private IFieldMapper Mapper => _runtime.FieldMapper;
 
-    public EitherAsync<RfcError, IFunction> CreateFunction(string name) =>
-        Checked(() => _standIn.KnowsFunction(name)
-            ? Right<RfcError, IFunction>(new DataContainer(name, Mapper))
-            : new RfcError(RfcRc.RFC_NOT_FOUND, $"Function module {name} not found"));
+    public EitherAsync<RfcError, IFunction> CreateFunction(string name) => Checked(() => _standIn.KnowsFunction(name)
+        ? Right<RfcError, IFunction>(new DataContainer(name, _runtime.FieldMapper))
+        : new RfcError(RfcRc.RFC_NOT_FOUND, $"Function module {name} not found"));
 
-    public EitherAsync<RfcError, Unit> InvokeFunction(IFunction function) =>
-        Checked(() =>
-        {
-            _runtime.Logger.LogTrace("invoking function", function.Name);
-            return function is DataContainer f
-                ? _standIn.Invoke(SessionId, f)
-                : new RfcError(RfcRc.RFC_INVALID_HANDLE, "Function was not created by this connection");
-        });
+    public EitherAsync<RfcError, Unit> InvokeFunction(IFunction function) => Checked(() =>
+    {
+        _runtime.Logger?.LogTrace("invoking function", function.Name);
+        return function is DataContainer f ? _standIn.Invoke(SessionId, f) : new RfcError(RfcRc.RFC_INVALID_HANDLE, "Unknown function handle");
+    });
 
     public EitherAsync<RfcError, IStructure> CreateStructure(string typeName) =>
-        Checked(() => _standIn.Layout(typeName).Map(l => (IStructure)new DataContainer(typeName, Mapper, l)));
+        Checked(() => _standIn.Layout(typeName).Map(l => (IStructure)new DataContainer(typeName, _runtime.FieldMapper, l)));
 
-    private EitherAsync<RfcError, T> Checked<T>(Func<Either<RfcError, T>> action)
-    {
-        var result = _disposed ? new RfcError(RfcRc.RFC_INVALID_HANDLE, "Connection is closed") : action();
-        result.IfLeft(e => _runtime.Logger.LogError("RFC call failed", new RfcErrorInfo(e.Code, e.Key, e.Message)));
-        return result.ToAsync();
-    }
+    private EitherAsync<RfcError, T> Checked<T>(Func<Either<RfcError, T>> action) =>
+        Logged(_runtime, _disposed ? new RfcError(RfcRc.RFC_INVALID_HANDLE, "Connection is closed") : action()).ToAsync();
+
+    internal static Either<RfcError, T> Logged<T>(SAPRfcRuntimeSettings runtime, Either<RfcError, T> result) =>
+        result.MapLeft(e =>
+        {
+            runtime.Logger?.LogError("RFC call failed", new RfcErrorInfo(e.Code, e.Key, e.Message));
+            return e;
+        });
 
     public void Dispose()
     {
-        if (!_disposed) _runtime.Logger.LogDebug("connection closed", SessionId);
+        if (!_disposed) _runtime.Logger?.LogDebug("connection closed", SessionId);
         _disposed = true;
     }
 
     public override string ToString() => SessionId;
 }
 
-/// <summary>Calls functions over one connection, opened on first use and kept until the context is disposed.</summary>
 public class RfcContext : IRfcContext
 {
     private readonly Func<EitherAsync<RfcError, IConnection>> _connectionFactory;
@@ -106,17 +95,14 @@ public class RfcContext : IRfcContext
         await _lock.WaitAsync();
         try
         {
-            if (_connection != null) return Right<RfcError, IConnection>(_connection);
-            var result = await _connectionFactory().ToEither();
-            result.IfRight(c => _connection = c);
-            return result;
+            return _connection != null ? Right<RfcError, IConnection>(_connection)
+                : (await _connectionFactory().ToEither()).Map(c => _connection = c);
         }
         finally { _lock.Release(); }
     }
 
     public EitherAsync<RfcError, TResult> CallFunction<TResult>(string functionName,
-        Func<Either<RfcError, IFunction>, Either<RfcError, TResult>> Output) =>
-        CallFunction(functionName, f => f, Output);
+        Func<Either<RfcError, IFunction>, Either<RfcError, TResult>> Output) => CallFunction(functionName, f => f, Output);
 
     public EitherAsync<RfcError, TResult> CallFunction<TResult>(string functionName,
         Func<Either<RfcError, IFunction>, Either<RfcError, IFunction>> Input,
@@ -137,15 +123,11 @@ public class RfcContext : IRfcContext
 
 public static class YaNcoServiceCollectionExtensions
 {
-    /// <summary>
-    /// Registers the field mapper and IRfcContext (scoped; over the Func&lt;EitherAsync&lt;RfcError, IConnection&gt;&gt;
-    /// that the caller registers, e.g. SAPConnectionFactory.CreateConnectionFunc()).
-    /// </summary>
+    /// <summary>Registers the field mapper and a scoped IRfcContext over the registered Func&lt;EitherAsync&lt;RfcError, IConnection&gt;&gt;.</summary>
     public static IServiceCollection AddYaNco(this IServiceCollection services)
     {
         services.TryAddSingleton<IFieldMapper, DefaultFieldMapper>();
-        services.TryAddScoped<IRfcContext>(sp =>
-            new RfcContext(sp.GetRequiredService<Func<EitherAsync<RfcError, IConnection>>>()));
+        services.TryAddScoped<IRfcContext>(sp => new RfcContext(sp.GetRequiredService<Func<EitherAsync<RfcError, IConnection>>>()));
         return services;
     }
 }

@@ -10,7 +10,6 @@ public static class FunctionalFunctionsExtensions
         where TInput : IDataContainer =>
         self.Bind(c => c.SetField(name, value).Map(_ => c));
 
-    /// <summary>Sets the fields of a structure through the mapper; a Left from the mapper fails the whole chain.</summary>
     public static Either<RfcError, TInput> SetStructure<TInput, TResult>(this Either<RfcError, TInput> self, string structureName,
         Func<Either<RfcError, IStructure>, Either<RfcError, TResult>> map)
         where TInput : IDataContainer =>
@@ -48,7 +47,6 @@ public static class FunctionalFunctionsExtensions
         from result in map(structure)
         select result;
 
-    /// <summary>Maps every row of a table; the first row that fails makes the result Left.</summary>
     public static Either<RfcError, Seq<TResult>> MapTable<TInput, TResult>(this Either<RfcError, TInput> self, string tableName,
         Func<IStructure, Either<RfcError, TResult>> map)
         where TInput : IDataContainer =>
@@ -57,7 +55,6 @@ public static class FunctionalFunctionsExtensions
         from rows in table.Rows.ToSeq().Map(map).Sequence()
         select rows;
 
-    /// <summary>Runs use on the resource and disposes the resource afterwards, whatever the outcome.</summary>
     public static EitherAsync<L, T> Use<L, R, T>(this EitherAsync<L, R> self, Func<EitherAsync<L, R>, EitherAsync<L, T>> use)
         where R : IDisposable =>
         UseAsync(self, use).ToAsync();

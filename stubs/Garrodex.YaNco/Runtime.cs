@@ -53,16 +53,16 @@ namespace Garrodex.YaNco.TypeMapping
 
 namespace Garrodex.YaNco
 {
-    /// <summary>Runtime options (none are read by the stand-in).</summary>
     public class RfcRuntimeOptions { }
 
+    /// <summary>Logger (may be null) and field mapper the connections and servers use.</summary>
     public class SAPRfcRuntimeSettings
     {
         public SAPRfcRuntimeSettings(ILogger logger, IFieldMapper fieldMapper, RfcRuntimeOptions options)
         {
-            Logger = logger ?? NullLogger.Instance;
+            Logger = logger;
             FieldMapper = fieldMapper ?? new DefaultFieldMapper();
-            Options = options ?? new RfcRuntimeOptions();
+            Options = options;
         }
 
         public ILogger Logger { get; }
@@ -93,28 +93,13 @@ namespace Garrodex.YaNco
             configure?.Invoke(c);
             var options = new RfcRuntimeOptions();
             c._configureOptions(options);
-            return c._settingsFactory?.Invoke(NullLogger.Instance, new DefaultFieldMapper(), options)
-                   ?? new SAPRfcRuntimeSettings(NullLogger.Instance, new DefaultFieldMapper(), options);
+            return c._settingsFactory?.Invoke(null, new DefaultFieldMapper(), options) ?? new SAPRfcRuntimeSettings(null, null, options);
         }
-    }
-
-    internal sealed class NullLogger : ILogger
-    {
-        public static readonly NullLogger Instance = new();
-        public void LogException(Exception exception, string message) { }
-        public void LogException(Exception exception) { }
-        public void LogTrace(string message, object data) { }
-        public void LogError(string message, object data) { }
-        public void LogDebug(string message, object data) { }
-        public void LogTrace(string message) { }
-        public void LogDebug(string message) { }
-        public void LogError(string message) { }
     }
 }
 
 namespace Garrodex.YaNco.Live
 {
-    /// <summary>The runtime the effects (Eff/Aff) of RFC handlers run in.</summary>
     public readonly struct SAPRfcRuntime : HasCancel<SAPRfcRuntime>
     {
         public SAPRfcRuntime(SAPRfcRuntimeSettings settings, CancellationTokenSource source)

@@ -1,5 +1,5 @@
-// Stand-in for the SAP system (no SAP system can be had here): written for this project's callers; the replacement RFC
-// library runs its calls against it. It computes from its input and from the data file that the settings name.
+// Stand-in for the SAP system, which cannot be had here: written for this project's callers; the replacement RFC library
+// runs its calls against it. It computes from its input and from the data file that the settings name.
 using System.Collections.Concurrent;
 using LanguageExt;
 using Newtonsoft.Json.Linq;
@@ -8,15 +8,14 @@ using static LanguageExt.Prelude;
 namespace Garrodex.YaNco.StandIn;
 
 /// <summary>
-/// The in-process SAP stand-in, one per data file. Settings keys: standin_data (data file: company codes, structure
-/// layouts), standin_idocs (folder the RFC server delivers IDoc files from), standin_poll_ms (poll interval, 0 = no polling).
-/// Relative paths are taken from the program's folder when they exist there, else from the current directory.
+/// The in-process SAP stand-in, one per data file. Settings keys: standin_data (data file: company codes, structure layouts,
+/// first notification number), standin_idocs (folder the RFC server delivers IDoc files from), standin_poll_ms (poll
+/// interval, default 1000, 0 = no polling). Relative paths are taken from the program's folder when they exist there,
+/// else from the current directory.
 /// </summary>
 public sealed class SapStandIn
 {
-    public const string DataFileKey = "standin_data";
-    public const string IDocFolderKey = "standin_idocs";
-    public const string PollIntervalKey = "standin_poll_ms";
+    public const string DataFileKey = "standin_data", IDocFolderKey = "standin_idocs", PollIntervalKey = "standin_poll_ms";
 
     private static readonly ConcurrentDictionary<string, SapStandIn> Instances = new();
     private static readonly List<StandInRfcServer> RunningServers = new();
@@ -24,34 +23,34 @@ public sealed class SapStandIn
 
     private readonly List<Dictionary<string, string>> _companies;
     private readonly Dictionary<string, (string Name, int Length)[]> _layouts;
+    private readonly Dictionary<string, Func<string, DataContainer, Either<RfcError, Unit>>> _functions;
     private readonly ConcurrentDictionary<string, StandInNotification> _notifications = new();
     private long _lastNotificationNo;
 
     private SapStandIn(string dataFile)
     {
-        DataFile = dataFile;
         var json = JObject.Parse(File.ReadAllText(dataFile));
         _companies = (json["CompanyCodes"] as JArray ?? new JArray()).OfType<JObject>()
             .Select(c => c.Properties().ToDictionary(p => p.Name, p => (string)p.Value)).ToList();
         _layouts = (json["Structures"] as JObject ?? new JObject()).Properties().ToDictionary(s => s.Name,
             s => ((JObject)s.Value).Properties().Select(f => (f.Name, (int)f.Value)).ToArray());
         _lastNotificationNo = ((long?)json["FirstNotificationNo"] ?? 10000000) - 1;
+        _functions = new()
+        {
+            ["BAPI_COMPANYCODE_GETLIST"] = (_, f) => GetCompanyCodes(f),
+            ["BAPI_COMPANYCODE_GETDETAIL"] = (_, f) => GetCompanyCode(f),
+            ["ZMCF_SD_MIGO_SHD_AUFNR"] = CreateNotification,
+            ["BAPI_TRANSACTION_COMMIT"] = Commit
+        };
     }
-
-    public string DataFile { get; }
-    public IReadOnlyCollection<StandInNotification> Notifications => _notifications.Values.ToList();
 
     public static Either<RfcError, SapStandIn> For(IReadOnlyDictionary<string, string> settings)
     {
-        if (!settings.TryGetValue(DataFileKey, out var file) || string.IsNullOrWhiteSpace(file))
-            return new RfcError(RfcRc.RFC_COMMUNICATION_FAILURE, $"No SAP system configured: setting '{DataFileKey}' is missing");
-        var path = ResolvePath(file);
-        if (!File.Exists(path))
-            return new RfcError(RfcRc.RFC_COMMUNICATION_FAILURE, $"SAP stand-in data file {path} not found");
-        try
-        {
-            return Instances.GetOrAdd(path, p => new SapStandIn(p));
-        }
+        var path = settings.TryGetValue(DataFileKey, out var file) && !string.IsNullOrWhiteSpace(file) ? ResolvePath(file) : null;
+        if (path == null || !File.Exists(path))
+            return new RfcError(RfcRc.RFC_COMMUNICATION_FAILURE, path == null
+                ? $"No SAP system configured: setting '{DataFileKey}' is missing" : $"SAP stand-in data file {path} not found");
+        try { return Instances.GetOrAdd(path, p => new SapStandIn(p)); }
         catch (Exception e) when (e is Newtonsoft.Json.JsonException or IOException or InvalidCastException or FormatException)
         {
             return new RfcError(RfcRc.RFC_COMMUNICATION_FAILURE, $"SAP stand-in data file {path} cannot be read: {e.Message}");
@@ -60,40 +59,32 @@ public sealed class SapStandIn
 
     internal static string ResolvePath(string path)
     {
-        if (Path.IsPathRooted(path)) return path;
         var besideProgram = Path.Combine(AppContext.BaseDirectory, path);
-        return File.Exists(besideProgram) || Directory.Exists(besideProgram) ? besideProgram : Path.GetFullPath(path);
+        return Path.IsPathRooted(path) || !(File.Exists(besideProgram) || Directory.Exists(besideProgram)) ? Path.GetFullPath(path) : besideProgram;
     }
 
-    /// <summary>A notification created by ZMCF_SD_MIGO_SHD_AUFNR on any stand-in, by its number.</summary>
+    /// <summary>A notification that ZMCF_SD_MIGO_SHD_AUFNR created on any stand-in, by its number (null if none).</summary>
     public static StandInNotification FindNotification(string number) =>
-        Instances.Values.Select(s => s._notifications.TryGetValue(number ?? "", out var n) ? n : null).FirstOrDefault(n => n != null);
+        Instances.Values.Select(s => s._notifications.GetValueOrDefault(number ?? "")).FirstOrDefault(n => n != null);
 
-    /// <summary>The running RFC servers (started with ServerBuilder against a stand-in).</summary>
     public static IReadOnlyList<StandInRfcServer> Servers { get { lock (RunningServers) return RunningServers.ToList(); } }
 
-    /// <summary>Every IDoc file delivery so far, in order.</summary>
     public static IReadOnlyList<IDocDeliveryResult> Deliveries { get { lock (DeliveryLog) return DeliveryLog.ToList(); } }
 
-    /// <summary>Delivers the waiting files of every running server now; returns the deliveries that finished meanwhile (a poll's included).</summary>
+    /// <summary>Delivers the waiting files of every running server now; returns the deliveries finished meanwhile (a poll's included).</summary>
     public static async Task<IReadOnlyList<IDocDeliveryResult>> DeliverNowAsync()
     {
-        int start;
-        lock (DeliveryLog) start = DeliveryLog.Count;
+        var start = Deliveries.Count;
         foreach (var server in Servers) await server.DeliverPendingAsync();
         return Deliveries.Skip(start).ToList();
     }
 
-    /// <summary>Waits for the latest delivery of the named file (name only, e.g. "hr.json"); null after the timeout.</summary>
+    /// <summary>Waits for the latest delivery of the file with this name (e.g. "hr.json"); null after the timeout.</summary>
     public static async Task<IDocDeliveryResult> WaitForDeliveryAsync(string fileName, TimeSpan timeout)
     {
-        var until = DateTime.UtcNow + timeout;
-        while (true)
-        {
-            var found = Deliveries.LastOrDefault(d => d.File == fileName);
-            if (found != null || DateTime.UtcNow > until) return found;
-            await Task.Delay(100);
-        }
+        for (var until = DateTime.UtcNow + timeout; ; await Task.Delay(100))
+            if (Deliveries.LastOrDefault(d => d.File == fileName) is { } found) return found;
+            else if (DateTime.UtcNow > until) return null;
     }
 
     internal static void Register(StandInRfcServer server, bool running)
@@ -113,20 +104,11 @@ public sealed class SapStandIn
             ? Right<RfcError, IReadOnlyList<(string Name, int Length)>>(layout)
             : new RfcError(RfcRc.RFC_NOT_FOUND, $"Structure {typeName} is not known");
 
-    internal bool KnowsFunction(string name) => name is "BAPI_COMPANYCODE_GETLIST" or "BAPI_COMPANYCODE_GETDETAIL"
-        or "ZMCF_SD_MIGO_SHD_AUFNR" or "BAPI_TRANSACTION_COMMIT";
+    internal bool KnowsFunction(string name) => _functions.ContainsKey(name ?? "");
 
     internal Either<RfcError, Unit> Invoke(string session, DataContainer f)
     {
-        lock (_notifications)
-            return f.Name switch
-            {
-                "BAPI_COMPANYCODE_GETLIST" => GetCompanyCodes(f),
-                "BAPI_COMPANYCODE_GETDETAIL" => GetCompanyCode(f),
-                "ZMCF_SD_MIGO_SHD_AUFNR" => CreateNotification(session, f),
-                "BAPI_TRANSACTION_COMMIT" => Commit(session, f),
-                _ => new RfcError(RfcRc.RFC_NOT_FOUND, $"Function module {f.Name} not found")
-            };
+        lock (_functions) return _functions[f.Name](session, f);
     }
 
     private Either<RfcError, Unit> GetCompanyCodes(DataContainer f)
@@ -136,8 +118,7 @@ public sealed class SapStandIn
         foreach (var company in _companies)
         {
             var row = list.Row();
-            row.Fields["COMP_CODE"] = company.GetValueOrDefault("COMP_CODE", "");
-            row.Fields["COMP_NAME"] = company.GetValueOrDefault("COMP_NAME", "");
+            foreach (var field in new[] { "COMP_CODE", "COMP_NAME" }) row.Fields[field] = company.GetValueOrDefault(field, "");
         }
         return unit;
     }
@@ -146,23 +127,19 @@ public sealed class SapStandIn
     {
         var code = f.Text("COMPANYCODEID");
         var company = _companies.FirstOrDefault(c => c.GetValueOrDefault("COMP_CODE") == code);
-        if (company == null)
-            return new RfcError(RfcRc.RFC_ABAP_EXCEPTION, $"Company code {code} does not exist");
-        var detail = f.Structure("COMPANYCODE_DETAIL");
-        foreach (var (field, value) in company) detail.Fields[field] = value;
+        if (company == null) return new RfcError(RfcRc.RFC_ABAP_EXCEPTION, $"Company code {code} does not exist");
+        foreach (var (field, value) in company) f.Structure("COMPANYCODE_DETAIL").Fields[field] = value;
         return unit;
     }
 
     private Either<RfcError, Unit> CreateNotification(string session, DataContainer f)
     {
         var header = f.Structure("NOTIFHEADER_EXPORT");
-        if (header.Text("NOTIF_TYPE").Length == 0)
-            return new RfcError(RfcRc.RFC_ABAP_EXCEPTION, "Notification type is missing");
-        var number = (++_lastNotificationNo).ToString("D12");
+        if (header.Text("NOTIF_TYPE").Length == 0) return new RfcError(RfcRc.RFC_ABAP_EXCEPTION, "Notification type is missing");
         static Dictionary<string, string> Copy(DataContainer c) => c.Fields.ToDictionary(kv => kv.Key, kv => kv.Value?.TrimEnd());
-        var tables = f.Tables.Values.ToDictionary(t => t.Name,
-            t => (IReadOnlyList<IReadOnlyDictionary<string, string>>)t.RowList.Select(Copy).ToList());
-        _notifications[number] = new StandInNotification(number, session, Copy(header), tables);
+        var number = (++_lastNotificationNo).ToString("D12");
+        _notifications[number] = new StandInNotification(number, Copy(header), f.Tables.Values.ToDictionary(t => t.Name, t => t.RowList.Select(Copy).ToList()))
+            { Session = session };
         header.Fields["NOTIF_NO"] = number;
         return unit;
     }
@@ -173,32 +150,18 @@ public sealed class SapStandIn
         pending.ForEach(n => n.Committed = true);
         var result = f.Structure("RETURN");
         result.Fields["TYPE"] = "S";
-        result.Fields["MESSAGE"] = pending.Count == 0
-            ? "No pending changes to commit"
-            : $"Committed notification(s) {string.Join(", ", pending.Select(n => n.Number))}"
-              + (f.Text("WAIT") == "X" ? "; update completed" : "");
+        result.Fields["MESSAGE"] = pending.Count == 0 ? "No pending changes to commit"
+            : $"Committed notification(s) {string.Join(", ", pending.Select(n => n.Number))}" + (f.Text("WAIT") == "X" ? "; update completed" : "");
         return unit;
     }
 }
 
-/// <summary>A notification the stand-in created: the header and table rows as sent, and whether it was committed.</summary>
-public sealed class StandInNotification
+/// <summary>A notification the stand-in created: header fields and table rows as sent, and whether it was committed.</summary>
+public sealed record StandInNotification(string Number, Dictionary<string, string> Header, Dictionary<string, List<Dictionary<string, string>>> Tables)
 {
-    internal StandInNotification(string number, string session, IReadOnlyDictionary<string, string> header,
-        IReadOnlyDictionary<string, IReadOnlyList<IReadOnlyDictionary<string, string>>> tables)
-    {
-        Number = number;
-        Session = session;
-        Header = header;
-        Tables = tables;
-    }
-
-    public string Number { get; }
-    internal string Session { get; }
-    public IReadOnlyDictionary<string, string> Header { get; }
-    public IReadOnlyDictionary<string, IReadOnlyList<IReadOnlyDictionary<string, string>>> Tables { get; }
+    internal string Session { get; init; }
     public bool Committed { get; internal set; }
 }
 
-/// <summary>The outcome of delivering one IDoc file. Succeeded means committed; Error holds the first failure's message.</summary>
+/// <summary>The outcome of delivering one IDoc file: Succeeded means committed; Error is the first failure's message.</summary>
 public record IDocDeliveryResult(string File, string TransactionId, bool Succeeded, string Error);

@@ -167,6 +167,7 @@ namespace SAPHub.ConnectorModule
             services.AddSingleton<Garrodex.YaNco.ILogger, RfcLoggingAdapter>();
             services.AddSingleton<ITransactionalRfcHandler<Garrodex.YaNco.Live.SAPRfcRuntime>, SimpleInjectorTransactionalRfcHandler>();
             services.AddSingleton<IIDocProcessingQueue, InMemoryIDocProcessingQueue>();
+            services.AddSingleton<ISAPTransactionManager, InMemorySAPTransactionManager>();
             services.AddSingleton<IBackgroundTaskQueue, BackgroundTaskQueue>();
             // Carries the system id into the options, where GetRfcConfiguration compares it.
             services.AddOptions<SAPConnectorOptions>().Configure(cfg => { cfg.SysId = _systemId; });
@@ -184,6 +185,8 @@ namespace SAPHub.ConnectorModule
             options.Services.AddHostedService<AsyncIDocQueueLoop>();  
 
             options.Services.AddHostedService<BackgroundProcessingService>();
+            options.Container.Collection.Register<IDocDataExtractorBase>(typeof(SAPConnectorModule).Assembly);
+            options.Container.Collection.Register<IIDocDataProcessor>(typeof(SAPConnectorModule).Assembly);
 
 
             options.AddLogging();

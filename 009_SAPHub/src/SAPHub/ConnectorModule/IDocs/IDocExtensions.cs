@@ -80,6 +80,6 @@ public static class IDocExtensions
         string typeName, HashMap<string, string> type2Segment, int? parentNo = null)
         => type2Segment.Find(typeName)
             .ToEither(RfcError.Error("No segment name defined for type " + typeName, RfcRc.RFC_NOT_FOUND)).ToAsync()
-            .Select(s => (SegmentName: s, Data: records.Where(h => h.Segment == s && (parentNo is null || h.ParentNo == parentNo))))
+            .Select(s => (SegmentName: s, Data: records.Where(h => h.Segment == s && (parentNo is null || h.ParentSegment == parentNo))))
             .Select(h => h.Data);
 }

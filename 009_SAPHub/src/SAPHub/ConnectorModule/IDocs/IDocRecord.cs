@@ -3,7 +3,7 @@ using LanguageExt;
 
 namespace SAPHub.ConnectorModule.IDocs;
 
-public record IDocRecord
+public partial record IDocRecord
 {
     private readonly Dictionary<int, IDocDataRecord> dataRecordsBySegment;
     private readonly Dictionary<int, IDocStructure> structureBySegment;

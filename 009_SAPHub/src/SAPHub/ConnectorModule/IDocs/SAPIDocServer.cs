@@ -8,14 +8,11 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
 using CalmeRia.Messages;
-using SAPHub.Connector;
-using SAPHub.Messages.Common.Services;
 using SimpleInjector;
 using SimpleInjector.Lifestyles;
 using System.Collections.Generic;
 using System.Threading;
 
-using Garrodex.Functional;
 
 using Garrodex.YaNco;
 using Garrodex.YaNco.Live;

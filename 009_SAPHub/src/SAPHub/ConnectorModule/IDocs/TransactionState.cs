@@ -8,5 +8,7 @@ public enum TransactionState
     Created = 0,
     Executed = 1,
     Committed = 2,
-    RolledBack = 3
+    RolledBack = 3,
+    AwaitingCommit = 4,
+    AwaitingConfirmation = 5
 }

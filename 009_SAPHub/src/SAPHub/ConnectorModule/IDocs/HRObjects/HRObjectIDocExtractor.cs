@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using LanguageExt;
 using Garrodex.YaNco;
-using Garrodex.YaNco.Primitives;
-using LanguageExt.UnitsOfMeasure;
 using Microsoft.Extensions.Caching.Memory;
 using SAPHub.ConnectorModule.IDocs;
 using SAPHub.Models.HRObjects;
@@ -12,6 +10,8 @@ namespace SAPHub.ConnectorModule.IDocs.HRObjects
 {
     public class HRObjectIDocExtractor: IDocDataExtractorBase
     {
+        public const string DataType = "HRObjects";
+
         public HRObjectIDocExtractor(IMemoryCache memoryCache)
         :base(memoryCache)
         {
@@ -21,13 +21,14 @@ namespace SAPHub.ConnectorModule.IDocs.HRObjects
         /// Maps segment type names to the structure names that the base class resolves; several
         /// segment types can share one structure, as both action segments do.
         /// </summary>
-        private static readonly HashMap<string, string> _segmentMapping = new HashMap<string, string>(
+        private static readonly HashMap<string, string> _segmentMapping = Prelude.HashMap(
             ("HRPADRC3", "ZP2X_ACTION"),
             ("ZHRP2AB_PA", "ZP2X_ACTION"),
             ("ZHRP2AE_ORGA", "ZP2X_ORGASSIGN"),
             ("ZHRP2A_PADRC", "ZP2X_PERSONAL"),
             ("ZHRP2AF_OTYPE", "ZP2X_OBJECT"),
-            ("ZHRP2AG_OBJID", "ZP2X_OBJECT")
+            ("ZHRP2AG_OBJID", "ZP2X_OBJECT"),
+            ("E1PLOGI", "E1PLOGI")
         );
 
         public override bool CanExtractIDoc(IDocControlRecord controlRecord)
@@ -46,130 +47,73 @@ namespace SAPHub.ConnectorModule.IDocs.HRObjects
             return false;
         }
 
-        public override EitherAsync<RfcError, ExtractedIDocData> ExtractIDocData(IConnection connection, IDocRecord iDoc)
-        {
-            EitherAsync<RfcError, Seq<PersonActionRecord>> FindPersonActionRecords(Seq<IDocDataRecord> docDataRecords) => FindSegments(docDataRecords, "PERA")
-                .BindSeq(r =>
-                {
-                    var params_ = FunctionParameters.Empty;
-
-                    ExportParameterFactory(f => f.Add("S_DATA", r.SegmentData), out var s_data);
-                    params_.Add(s_data);
-
-                    return ZP2X_STRUCTUREMAP<PersonActionRecord>(connection, params_);
-                });
-            
-
-            EitherAsync<RfcError, Seq<PersonOrgAssignment>> FindPersonOrgAssignments(Seq<IDocDataRecord> docDataRecords) => FindSegments(docDataRecords, "ORGA")
-                .BindSeq(r =>
-                {
-                    var params_ = FunctionParameters.Empty;
-
-                    ExportParameterFactory(f => f.Add("S_DATA", r.SegmentData), out var s_data);
-                    params_.Add(s_data);
-
-                    return ZP2X_STRUCTUREMAP<PersonOrgAssignment>(connection, params_);
-                });
-
-            EitherAsync<RfcError, Seq<PersonDataRecord>> FindPersonDataRecords(Seq<IDocDataRecord> docDataRecords) => FindSegments(docDataRecords, "PADRC")
-                .BindSeq(r =>
-                {
-                    var params_ = FunctionParameters.Empty;
-
-                    ExportParameterFactory(f => f.Add("S_DATA", r.SegmentData), out var s_data);
-                    params_.Add(s_data);
-
-                    return ZP2X_STRUCTUREMAP<PersonDataRecord>(connection, params_);
-                });
-
-            // The first chain maps the "ORGA" segments to PersonDataRecord, but its result is
-            // discarded by the following Bind; any RFC error it raises still aborts the whole
-            // extraction before the actual lookups run.
-            return FindSegments(iDoc.GetSegmentsOfParent(0), "ORGA")
-                .BindSeq(r =>
-                {
-                    var params_ = FunctionParameters.Empty;
-
-                    ExportParameterFactory(f => f.Add("S_DATA", r.SegmentData), out var s_data);
-                    params_.Add(s_data);
-
-                    return ZP2X_STRUCTUREMAP<PersonDataRecord>(connection, params_);
-                })
-                .Bind(r => from actions in FindPersonActionRecords(iDoc.GetSegmentsOfParent(0))
-                    from orgassignments in FindPersonOrgAssignments(iDoc.GetSegmentsOfParent(0))
-                    from personData in FindPersonDataRecords(iDoc.GetSegmentsOfParent(0))
-                    select (Actions: actions, Orgassignments: orgassignments, PersonData: personData))
-                .Select(r => new ExtractedIDocData(r.PersonData.Select(d => d with
-                    {
-                        IDocType = SAPConstants.EventDocType.P2X_DATA,
-                        Actions = r.Actions,
-                        Orgassignments = r.Orgassignments
-                    })
-                    .ToArray(), 
-                    r.Actions, r.Orgassignments, new TimeDependentObjectRecord[]{}));
-
-
-        }
-
-        private EitherAsync<RfcError, TimeDependentObjectRecord[]> ExtractObjectIDocData(
-            IConnection connection, int parent, IDocRecord iDoc)
-        {
-            // Keeps only records valid today, inclusive at both ends: BEGDA 2024-01-01 and ENDDA
-            // 9999-12-31 pass, while ENDDA yesterday is dropped. Despite the name, duplicates are
-            // not removed.
-            TimeDependentObjectRecord[] FilterUniqueObjectRecords(Seq<TimeDependentObjectRecord> f) =>
-                f.Filter(r => r.BEGDA <= DateTime.Today && r.ENDDA >= DateTime.Today).ToArray();
-            
-            return FindSegments(iDoc.GetSegmentsOfParent(parent), "PA")
-                .BindSeq(r =>
-                {
-                    var params_ = FunctionParameters.Empty;
-
-                    ExportParameterFactory(f => f.Add("S_DATA", r.SegmentData), out var s_data);
-                    params_.Add(s_data);
-
-                    return ZP2X_STRUCTUREMAP<TimeDependentObjectRecord>(connection, params_);
-                }).Select(l => l.Select(r => r with
-                {
-                    IDocType = SAPConstants.EventDocType.P2X_OBJECT01,
-                    @TimeDependentObjectEntry = EntryType.A
-                })).Map(FilterUniqueObjectRecords);
-        }
-
         /// <summary>
-        /// Unlike ExtractObjectIDocData, this neither filters by validity date nor sets the entry
-        /// type, so it returns records of every period.
+        /// Each root segment (E1PLOGI) heads one object: plan variant, object type, object id, update
+        /// type and test flag. Its child segments become that object's dated records, grouped into
+        /// one update per record type that spans their validity.
         /// </summary>
-        private EitherAsync<RfcError, TimeDependentObjectRecord[]> ExtractObjectIDocData2(
-            IConnection connection, int parent, IDocRecord iDoc)
+        public override EitherAsync<RfcError, ExtractedIDocData> ExtractIDocData(IConnection connection, IDocRecord iDoc)
+            => GetSegmentToTypeMapping().Bind(mapping => iDoc.GetSegmentsOfParent(0)
+                    .Filter(segment => segment.Segment == "E1PLOGI")
+                    .Map(header =>
+                        from objectHeader in header.MapSegment(connection, mapping, s =>
+                            from planVariant in s.GetField<string>("PLVAR")
+                            from objectType in s.GetField<string>("OTYPE")
+                            from objectId in s.GetField<string>("OBJID")
+                            from updateType in s.GetField<string>("OPERA")
+                            from testMode in s.GetField<bool>("PROOF")
+                            select (PlanVariant: planVariant, ObjectType: objectType, ObjectId: objectId, UpdateType: updateType, TestMode: testMode))
+                        from records in iDoc.GetSegmentsOfParent(header.SegmentNumber)
+                            .MapSegments(connection, mapping, (s, record) => MapRecord(mapping[record.Segment], s))
+                        select new HRObjectUpdateRecord(objectHeader.PlanVariant, objectHeader.ObjectType, objectHeader.ObjectId,
+                            objectHeader.UpdateType, objectHeader.TestMode,
+                            Update<PersonActionRecord>(records).Concat(Update<PersonOrgAssignment>(records))
+                                .Concat(Update<PersonDataRecord>(records)).Concat(Update<ObjectDescriptionRecord>(records)).ToArray()))
+                    .Traverse(x => x))
+                .Map(records => new ExtractedIDocData(DataType, records.Cast<object>().ToArray()));
+
+        private static Either<RfcError, TimeDependentObjectRecord> MapRecord(string structureName, IStructure s)
+            => structureName switch
+            {
+                "ZP2X_ACTION" =>
+                    from begin in s.GetField<DateTime>("BEGDA")
+                    from end in s.GetField<DateTime>("ENDDA")
+                    from action in s.GetField<string>("MASSN")
+                    from status in s.GetField<char>("STAT2")
+                    select (TimeDependentObjectRecord)new PersonActionRecord(begin, end, action, status),
+                "ZP2X_ORGASSIGN" =>
+                    from begin in s.GetField<DateTime>("BEGDA")
+                    from end in s.GetField<DateTime>("ENDDA")
+                    from employeeGroup in s.GetField<string>("PERSG")
+                    from employeeSubGroup in s.GetField<string>("PERSK")
+                    from companyCode in s.GetField<string>("BUKRS")
+                    from plant in s.GetField<string>("WERKS")
+                    from costCenter in s.GetField<string>("KOSTL")
+                    from orgUnitId in s.GetField<string>("ORGEH")
+                    select (TimeDependentObjectRecord)new PersonOrgAssignment(begin, end, employeeGroup, employeeSubGroup,
+                        companyCode, plant, costCenter, orgUnitId),
+                "ZP2X_PERSONAL" =>
+                    from begin in s.GetField<DateTime>("BEGDA")
+                    from end in s.GetField<DateTime>("ENDDA")
+                    from lastName in s.GetField<string>("NACHN")
+                    from firstName in s.GetField<string>("VORNA")
+                    select (TimeDependentObjectRecord)new PersonDataRecord(begin, end, lastName, firstName),
+                "ZP2X_OBJECT" =>
+                    from begin in s.GetField<DateTime>("BEGDA")
+                    from end in s.GetField<DateTime>("ENDDA")
+                    from language in s.GetField<string>("LANGU")
+                    from shortName in s.GetField<string>("SHORT")
+                    from name in s.GetField<string>("STEXT")
+                    select (TimeDependentObjectRecord)new ObjectDescriptionRecord(begin, end, language, shortName, name),
+                _ => RfcError.Error("No record type defined for structure " + structureName, RfcRc.RFC_NOT_FOUND)
+            };
+
+        private static IEnumerable<TimeDependentObjectRecord> Update<T>(Seq<TimeDependentObjectRecord> records)
+            where T : TimeDependentObjectRecord
         {
-            // The descriptions found here are not used by the return expression below.
-            EitherAsync<RfcError, Seq<ObjectDescriptionRecord>> FindObjectDescription(Seq<IDocDataRecord> docDataRecords) 
-                => FindSegments(docDataRecords, "ZOBJTYPTXT")
-                    .BindSeq(r =>
-                    {
-                        var params_ = FunctionParameters.Empty;
-
-                        ExportParameterFactory(f => f.Add("S_DATA", r.SegmentData), out var s_data);
-                        params_.Add(s_data);
-
-                        return ZP2X_STRUCTUREMAP<ObjectDescriptionRecord>(connection, params_);
-                    });
-            
-            
-            return FindSegments(iDoc.GetSegmentsOfParent(parent), "PA")
-                .BindSeq(r =>
-                {
-                    var params_ = FunctionParameters.Empty;
-
-                    ExportParameterFactory(f => f.Add("S_DATA", r.SegmentData), out var s_data);
-                    params_.Add(s_data);
-
-                    return ZP2X_STRUCTUREMAP<TimeDependentObjectRecord>(connection, params_);
-                }).Select(l => l.Select(r => r with
-                {
-                    IDocType = SAPConstants.EventDocType.P2X_OBJECT01
-                })).Map(l => l.ToArray());
+            var values = records.OfType<T>().ToArray();
+            if (values.Length > 0)
+                yield return new TimeDependentUpdateRecord<T>(values.Min(v => v.StartDate), values.Max(v => v.EndDate), values);
         }
 
         protected override EitherAsync<RfcError, HashMap<string, string>> BuildSegmentToTypeMapping()
