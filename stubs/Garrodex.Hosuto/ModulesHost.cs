@@ -74,7 +74,8 @@ namespace Garrodex.Hosuto.Modules.Hosting
             var builder = new HostBuilder()
                 .UseContentRoot(environment.ContentRootPath)
                 .UseEnvironment(environment.EnvironmentName)
-                .UseSetting(HostDefaults.ApplicationKey, environment.ApplicationName)
+                .ConfigureHostConfiguration(c => c.AddInMemoryCollection(
+                    [new KeyValuePair<string, string>(HostDefaults.ApplicationKey, environment.ApplicationName)]))
                 .ConfigureAppConfiguration(c => c.AddConfiguration(configuration))
                 .ConfigureServices((context, moduleServices) =>
                 {
