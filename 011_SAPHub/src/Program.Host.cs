@@ -17,7 +17,7 @@ namespace SAPHub
         /// The modules host: the controller, the API and one connector module per SAP system that
         /// SAPHub:SAPSystemsMapping maps, sharing one in-memory bus network and data-bus store.
         /// </summary>
-        private static IHostBuilder CreateHostBuilder(string[] args)
+        internal static IHostBuilder CreateHostBuilder(string[] args)
         {
             var sapConnectorModules = StartupConfiguration(args, services =>
             {

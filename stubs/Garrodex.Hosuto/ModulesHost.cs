@@ -74,8 +74,6 @@ namespace Garrodex.Hosuto.Modules.Hosting
             var builder = new HostBuilder()
                 .UseContentRoot(environment.ContentRootPath)
                 .UseEnvironment(environment.EnvironmentName)
-                .ConfigureHostConfiguration(c => c.AddInMemoryCollection(
-                    [new KeyValuePair<string, string>(HostDefaults.ApplicationKey, environment.ApplicationName)]))
                 .ConfigureAppConfiguration(c => c.AddConfiguration(configuration))
                 .ConfigureServices((context, moduleServices) =>
                 {
@@ -93,6 +91,7 @@ namespace Garrodex.Hosuto.Modules.Hosting
                 {
                     Invoke(module, "ConfigureWebHost", services, web, configuration);
                     web.Configure(app => Invoke(module, "Configure", services, app, configuration));
+                    web.UseSetting(WebHostDefaults.ApplicationKey, environment.ApplicationName);
                 });
 
             var host = builder.Build();
