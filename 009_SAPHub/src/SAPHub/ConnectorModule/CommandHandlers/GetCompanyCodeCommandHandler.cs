@@ -19,8 +19,8 @@ namespace SAPHub.ConnectorModule.CommandHandlers
         }
 
         /// <summary>
-        /// Reads the detail structure of one company code. The result is a one-element array
-        /// holding the controlling area and the company code.
+        /// Reads the detail structure of one company code. The result is a single result holding
+        /// the controlling area and the company code.
         /// </summary>
         public override EitherAsync<LanguageExt.Common.Error, SingleResult<object>> HandleOperation(GetCompanyCodeCommand message, CancellationToken cancellationToken)
         {
