@@ -1,6 +1,5 @@
 using System.Reflection;
 using CalmeRia.Messages;
-using Garrodex.Hosuto.HostedServices;
 using Garrodex.Rebus.Configuration;
 using Garrodex.Rebus.Operations;
 using Microsoft.AspNetCore.Builder;
@@ -35,8 +34,6 @@ public class ApiModule
         options.AddAspNetCore().AddControllerActivation();
         options.AddLogging();
         options.RegisterSqliteStateStore(configuration["StateStore:ConnectionString"]);
-        options.Services.AddHostedService<SimpleInjectorContainingHostedService>();
-        options.Services.AddHostedHandler<StartBusHandler>();
     }
 
     public void ConfigureContainer(IServiceProvider serviceProvider, Container container)
@@ -55,7 +52,6 @@ public class ApiModule
                 }
             })
             .Start());
-        container.Register<StartBusHandler>();
         container.Register<IMessageEnricher, DefaultMessageEnricher>();
         container.Register<IOperationDispatcher>(() => new OperationDispatcher(container.GetInstance<IBus>(),
             container.GetInstance<IOperationStore>(), container.GetInstance<IMessageEnricher>(), QueueNames.Controller),
@@ -73,11 +69,5 @@ public class ApiModule
         app.UseSwaggerUI();
         app.UseRouting();
         app.UseEndpoints(endpoints => endpoints.MapControllers());
-    }
-
-    /// <summary>Starts the bus when the module starts.</summary>
-    public class StartBusHandler(IBus bus) : IHostedServiceHandler
-    {
-        public Task Execute(CancellationToken stoppingToken) => Task.CompletedTask;
     }
 }

@@ -108,7 +108,7 @@ public abstract class RepositoryBase<T> : IRepositoryBase<T> where T : class
 
     /// <summary>
     /// Builds the query of a specification: its includes (a filtered include's lambda goes to EF as it is, so
-    /// EF applies the filter), the query flags, then Where, and unless criteria only, order, Skip and Take.
+    /// EF applies the filter), then Where, and unless criteria only, order, Skip and Take.
     /// </summary>
     protected virtual IQueryable<T> ApplySpecification(ISpecification<T> specification, bool evaluateCriteriaOnly = false)
     {
@@ -124,15 +124,7 @@ public abstract class RepositoryBase<T> : IRepositoryBase<T> where T : class
                 query = query.Provider.CreateQuery<T>(Expression.Call(typeof(EntityFrameworkQueryableExtensions),
                     include.Type.ToString(), typeArguments, query.Expression, Expression.Quote(lambda)));
             }
-            foreach (var includeString in specification.IncludeStrings)
-                query = query.Include(includeString);
-            if (specification.AsSplitQuery) query = query.AsSplitQuery();
         }
-        if (specification.IgnoreQueryFilters) query = query.IgnoreQueryFilters();
-        if (specification.IgnoreAutoIncludes) query = query.IgnoreAutoIncludes();
-        if (specification.AsNoTracking) query = query.AsNoTracking();
-        else if (specification.AsNoTrackingWithIdentityResolution) query = query.AsNoTrackingWithIdentityResolution();
-        else if (specification.AsTracking) query = query.AsTracking();
 
         query = WhereEvaluator.Instance.GetQuery(query, specification);
         if (evaluateCriteriaOnly) return query;

@@ -88,7 +88,7 @@ public class RfcContext : IRfcContext
 
     public RfcContext(Func<EitherAsync<RfcError, IConnection>> connectionFactory) => _connectionFactory = connectionFactory;
 
-    public EitherAsync<RfcError, IConnection> GetConnection() => GetConnectionAsync().ToAsync();
+    private EitherAsync<RfcError, IConnection> GetConnection() => GetConnectionAsync().ToAsync();
 
     private async Task<Either<RfcError, IConnection>> GetConnectionAsync()
     {
@@ -123,10 +123,9 @@ public class RfcContext : IRfcContext
 
 public static class YaNcoServiceCollectionExtensions
 {
-    /// <summary>Registers the field mapper and a scoped IRfcContext over the registered Func&lt;EitherAsync&lt;RfcError, IConnection&gt;&gt;.</summary>
+    /// <summary>Registers a scoped IRfcContext over the registered Func&lt;EitherAsync&lt;RfcError, IConnection&gt;&gt;.</summary>
     public static IServiceCollection AddYaNco(this IServiceCollection services)
     {
-        services.TryAddSingleton<IFieldMapper, DefaultFieldMapper>();
         services.TryAddScoped<IRfcContext>(sp => new RfcContext(sp.GetRequiredService<Func<EitherAsync<RfcError, IConnection>>>()));
         return services;
     }

@@ -137,9 +137,8 @@ public sealed class StandInRfcServer : IRfcServer<SAPRfcRuntime>, IRfcServerHand
         _pollMilliseconds = int.TryParse(settings.GetValueOrDefault(SapStandIn.PollIntervalKey), out var ms) ? ms : 1000;
     }
 
-    public string IDocFolder { get; }
-    public RfcServerState State { get; private set; } = RfcServerState.Initial;
-    public IEnumerable<string> FunctionNames => _handlers.Select(h => h.Name);
+    private string IDocFolder { get; }
+    private RfcServerState State { get; set; } = RfcServerState.Initial;
 
     public EitherAsync<RfcError, Unit> Start()
     {
@@ -150,7 +149,6 @@ public sealed class StandInRfcServer : IRfcServer<SAPRfcRuntime>, IRfcServerHand
         _stop = new CancellationTokenSource();
         if (IDocFolder != null && _pollMilliseconds > 0) _poll = Task.Run(() => Poll(_stop.Token));
         SetState(RfcServerState.Running);
-        SapStandIn.Register(this, true);
         return RightAsync<RfcError, Unit>(unit);
     }
 
@@ -160,7 +158,6 @@ public sealed class StandInRfcServer : IRfcServer<SAPRfcRuntime>, IRfcServerHand
     {
         if (State != RfcServerState.Running) return unit;
         SetState(RfcServerState.Stopping);
-        SapStandIn.Register(this, false);
         _stop.Cancel();
         if (_poll != null) await _poll;
         SetState(RfcServerState.Stopped);
@@ -180,7 +177,7 @@ public sealed class StandInRfcServer : IRfcServer<SAPRfcRuntime>, IRfcServerHand
     }
 
     /// <summary>Delivers every *.json file now in the folder, in name order (files written in the last 2 s that don't parse yet wait).</summary>
-    public async Task<IReadOnlyList<IDocDeliveryResult>> DeliverPendingAsync()
+    private async Task<IReadOnlyList<IDocDeliveryResult>> DeliverPendingAsync()
     {
         var results = new List<IDocDeliveryResult>();
         if (IDocFolder == null || State != RfcServerState.Running) return results;

@@ -18,7 +18,6 @@ public sealed class SapStandIn
     public const string DataFileKey = "standin_data", IDocFolderKey = "standin_idocs", PollIntervalKey = "standin_poll_ms";
 
     private static readonly ConcurrentDictionary<string, SapStandIn> Instances = new();
-    private static readonly List<StandInRfcServer> RunningServers = new();
     private static readonly List<IDocDeliveryResult> DeliveryLog = new();
 
     private readonly List<Dictionary<string, string>> _companies;
@@ -67,31 +66,17 @@ public sealed class SapStandIn
     public static StandInNotification FindNotification(string number) =>
         Instances.Values.Select(s => s._notifications.GetValueOrDefault(number ?? "")).FirstOrDefault(n => n != null);
 
-    public static IReadOnlyList<StandInRfcServer> Servers { get { lock (RunningServers) return RunningServers.ToList(); } }
-
-    public static IReadOnlyList<IDocDeliveryResult> Deliveries { get { lock (DeliveryLog) return DeliveryLog.ToList(); } }
-
-    /// <summary>Delivers the waiting files of every running server now; returns the deliveries finished meanwhile (a poll's included).</summary>
-    public static async Task<IReadOnlyList<IDocDeliveryResult>> DeliverNowAsync()
-    {
-        var start = Deliveries.Count;
-        foreach (var server in Servers) await server.DeliverPendingAsync();
-        return Deliveries.Skip(start).ToList();
-    }
-
     /// <summary>Waits for the latest delivery of the file with this name (e.g. "hr.json"); null after the timeout.</summary>
     public static async Task<IDocDeliveryResult> WaitForDeliveryAsync(string fileName, TimeSpan timeout)
     {
         for (var until = DateTime.UtcNow + timeout; ; await Task.Delay(100))
-            if (Deliveries.LastOrDefault(d => d.File == fileName) is { } found) return found;
+            if (LastDelivery(fileName) is { } found) return found;
             else if (DateTime.UtcNow > until) return null;
     }
 
-    internal static void Register(StandInRfcServer server, bool running)
+    private static IDocDeliveryResult LastDelivery(string fileName)
     {
-        lock (RunningServers)
-            if (running) RunningServers.Add(server);
-            else RunningServers.Remove(server);
+        lock (DeliveryLog) return DeliveryLog.LastOrDefault(d => d.File == fileName);
     }
 
     internal static void Record(IDocDeliveryResult result)

@@ -59,9 +59,6 @@ namespace SAPHub.ConnectorModule
             container.Register<StartBusModuleHandler>();
             container.Register<IOperationContext, OperationContext>(Lifestyle.Scoped);
             container.RegisterInstance<IResultSerializer>(new ResultSerializer(Defaults.JsonSerializerOptions));
-            container.RegisterSingleton<SAPConnectionFactory>();
-            container.Register<IRfcContext>(() => new RfcContext(container.GetInstance<SAPConnectionFactory>().CreateConnectionFunc()),
-                Lifestyle.Scoped);
 
             // Scans this assembly for every IHandleMessages implementation, so a new
             // OperationHandler subclass is picked up without its own registration.

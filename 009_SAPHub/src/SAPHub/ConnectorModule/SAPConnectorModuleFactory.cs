@@ -165,6 +165,8 @@ namespace SAPHub.ConnectorModule
         {
             services.AddYaNco();
             services.AddSingleton<Garrodex.YaNco.ILogger, RfcLoggingAdapter>();
+            services.AddSingleton<SAPConnectionFactory>();
+            services.AddSingleton(sp => sp.GetRequiredService<SAPConnectionFactory>().CreateConnectionFunc());
             services.AddSingleton<ITransactionalRfcHandler<Garrodex.YaNco.Live.SAPRfcRuntime>, SimpleInjectorTransactionalRfcHandler>();
             services.AddSingleton<IIDocProcessingQueue, InMemoryIDocProcessingQueue>();
             services.AddSingleton<ISAPTransactionManager, InMemorySAPTransactionManager>();
