@@ -12,8 +12,8 @@ public partial class DateTimeOffsetToDateTimeConverter : ValueConverter<DateTime
 public class DateTimeOffsetUtcComparer : ValueComparer<DateTimeOffset>
 {
 	/// <summary>
-	/// The hash is built from the same Ticks value the equality check uses, so values that compare
+	/// The hash is built from the same UtcTicks value the equality check uses, so values that compare
 	/// equal always hash alike.
 	/// </summary>
-	public DateTimeOffsetUtcComparer() : base((a, b) => a.Ticks == b.Ticks, a => a.Ticks.GetHashCode()) { }
+	public DateTimeOffsetUtcComparer() : base((a, b) => a.UtcTicks == b.UtcTicks, a => a.UtcTicks.GetHashCode()) { }
 }

@@ -30,6 +30,7 @@ public sealed class SqliteKeepAliveService<TOptions> : IHostedService
 
 	public Task StopAsync(CancellationToken cancellationToken)
 	{
-		return Task.CompletedTask;
+		// Closed at stop and opened again by the next start.
+		return _connection.CloseAsync();
 	}
 }

@@ -124,5 +124,13 @@ public sealed class StateStoreTests : IAsyncLifetime
         Assert.Equal(new[] { ids[0], ids[2], ids[1] }, await List(0, 10, "Created,desc"));
         Assert.Equal(new[] { ids[2] }, await List(1, 1, "Created,desc"));
         Assert.Equal(ids.OrderBy(x => x.ToString("D").ToUpperInvariant(), StringComparer.Ordinal).ToArray(), await List(0, 10, null));
+
+        var sameClockTimeLater = new DateTimeOffset(start.DateTime, TimeSpan.FromHours(-12));
+        await InScope(async db =>
+        {
+            (await db.Operations.SingleAsync(x => x.Id == ids[1])).Created = sameClockTimeLater;
+            return await db.SaveChangesAsync();
+        });
+        Assert.Equal(sameClockTimeLater, (await InScope(db => db.Operations.AsNoTracking().SingleAsync(x => x.Id == ids[1]))).Created);
     }
 }

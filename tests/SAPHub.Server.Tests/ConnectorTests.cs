@@ -80,5 +80,10 @@ public class ConnectorTests
         Assert.True(Ok(handler.OnConfirm(null!, "unknown")));
         Assert.False(Ok(handler.OnCommit(null!, "T1")));
         Assert.False(Ok(handler.OnRollback(null!, "unknown")));
+
+        Assert.True(Ok(handler.OnCheck(null!, "T2")));
+        transactions.GetTransaction("T2").Run().ThrowIfFail().State = TransactionState.AwaitingCommit;
+        Assert.True(Ok(handler.OnRollback(null!, "T2")));
+        Assert.False(Ok(handler.OnCommit(null!, "T2")));
     }
 }

@@ -99,6 +99,15 @@ public class ServerTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task HRIDoc_SkipsTestAndOtherPlanVariantRecords_AndAppliesTheRecordsAfterThem()
+    {
+        var (messageType, _, records) = Person("00004001", "Probe");
+        await server.Deliver("skipped.json", ServerFixture.HRIDoc((messageType, "01P 00004001UX", records),
+                (messageType, "02P 00004002U ", records), Person("00004003", "Gilt")),
+            async () => ServerFixture.Query("SELECT EmployeeNo FROM Employees WHERE EmployeeNo LIKE '00004%'").SequenceEqual(["00004003"]));
+    }
+
+    [Fact]
     public async Task MaterialIDoc_AddsItsMaterials()
     {
         await server.Deliver("materials.json", File.ReadAllText(Path.Combine(Examples, "material-master.json")),
@@ -145,5 +154,14 @@ public class ServerTests(ServerFixture server)
         var flattened = (await server.Run("CreateSAPNotification", new { notificationType = "Z2", text = "Flat" }))["result"]!.AsArray();
         Assert.True(SapStandIn.FindNotification((string)flattened[0]!)!.Committed);
         Assert.Contains((string)flattened[0]!, (string)flattened[1]![0]!);
+
+        var withItems = (await server.Run("CreateSAPNotification", new
+        {
+            notificationType = "G0", text = "Items", tasks = new[] { new { text = "t" } },
+            items = new[] { new { text = "a", tasks = new[] { new { text = "at" } } }, new { text = "b", tasks = new[] { new { text = "bt" } } } }
+        }))["result"]!.AsArray();
+        var tables = SapStandIn.FindNotification((string)withItems.Single()!)!.Tables;
+        Assert.Equal(2, tables["NOTIFITEM_ADD_SEL"].Select(row => row["ITEM_INDEX"]).Distinct().Count());
+        Assert.Equal(3, tables["ITEMS_EXT_UPDATE"].Select(row => row["APO_INDEX"]).Distinct().Count());
     }
 }

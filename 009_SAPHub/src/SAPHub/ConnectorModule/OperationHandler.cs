@@ -35,22 +35,21 @@ namespace SAPHub.ConnectorModule
                    using var ms = new System.IO.MemoryStream();
                    await using var writer = new System.IO.StreamWriter(ms);
                    var jtw = new JsonTextWriter(writer);
-                   // At most the first 1000 rows are written. With 1000 or fewer rows the bytes
-                   // travel inline in Result; for 1001 rows or more the loop stops at index 1000
-                   // and an attachment is created instead.
+                   // Every row is written. With 1000 or fewer rows the bytes travel inline in
+                   // Result; for 1001 rows or more an attachment is created instead.
                    for (int i = 0; i < data.Length; i++)
                    {
-                       if (i == 1000)
-                       {
-                           var attachment = await _bus.GetDataBus().CreateAttachment(ms);
-                           resultMessage.Attachment = attachment;
-                           break;
-                       }
-
                        jtw.WriteRawValue(JsonConvert.SerializeObject(data[i]));
                    }
 
                    await jtw.FlushAsync();
+                   ms.Seek(0, System.IO.SeekOrigin.Begin);
+
+                   if (data.Length > 1000)
+                   {
+                       var attachment = await _bus.GetDataBus().CreateAttachment(ms);
+                       resultMessage.Attachment = attachment;
+                   }
 
                    // Result and Attachment are exclusive, so the receiver sees exactly one of
                    // them.
@@ -58,8 +57,6 @@ namespace SAPHub.ConnectorModule
                    {
                        resultMessage.Result = ms.ToArray();
                    }
-
-                   ms.Seek(0, System.IO.SeekOrigin.Begin);
 
                    await _bus.Advanced.Routing.Send("vNext",
                        Garrodex.Rebus.Operations.Workflow.WorkflowStep.Create(new BusResultsReceived {Result = resultMessage}));

@@ -23,7 +23,7 @@ using System.Security.Cryptography;
 
 namespace SAPHub.ConnectorModule
 {
-    public static class SAPConnectorModuleFactory
+    public static partial class SAPConnectorModuleFactory
     {
         /// <summary>
         /// Iterator method: nothing below runs, and no configuration error is thrown, until the

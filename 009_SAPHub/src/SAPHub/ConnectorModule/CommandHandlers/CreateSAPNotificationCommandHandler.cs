@@ -46,7 +46,7 @@ namespace SAPHub.ConnectorModule.CommandHandlers
                 // unless a single token is longer; such a token is never cut. Example with
                 // pieceSize 10 and "aaa bbb ccc": the lines are " aaa  bbb " (10 characters) and
                 // "ccc".
-                if ((tempString + " " + word).Length > pieceSize)
+                if (tempString.Length > 0 && (tempString + " " + word).Length > pieceSize)
                 {
                     pieces.Add(tempString);
                     tempString = word;
@@ -67,16 +67,16 @@ namespace SAPHub.ConnectorModule.CommandHandlers
             var j = 0;
             // A missing item or task list counts as empty.
             var items = (message.Items ?? Array.Empty<CalmeRia.Messages.Notifications.SAPNotificationItem>()).Map(item =>
-                    (i: i, j: j, item: item))
+                    (i: ++i, j: ++j, item: item))
                 .ToArray();
 
             var tasks =
-                (message.Tasks ?? Array.Empty<CalmeRia.Messages.Notifications.SAPNotificationTask>()).Map(task => (i: i, j: j, task: task)).ToArray();
+                (message.Tasks ?? Array.Empty<CalmeRia.Messages.Notifications.SAPNotificationTask>()).Map(task => (i: ++i, j: ++j, task: task)).ToArray();
             j = 0;
             // The tasks of all items go into one array. They follow the top-level tasks in
             // ITEMS_EXT_UPDATE.
             var itemsTasks = items
-                .Map(item => (item.item.Tasks ?? Array.Empty<CalmeRia.Messages.Notifications.SAPNotificationTask>()).Map(task => (i: i, j: j, task: task)).ToArray())
+                .Map(item => (item.item.Tasks ?? Array.Empty<CalmeRia.Messages.Notifications.SAPNotificationTask>()).Map(task => (i: ++i, j: ++j, task: task)).ToArray())
                 .ToArray()
                 .Flatten();
 

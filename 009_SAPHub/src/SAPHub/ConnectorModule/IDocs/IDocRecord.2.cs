@@ -19,10 +19,9 @@ public partial record IDocRecord
         
         foreach (var controlRecord in controlRecords)
         {
-            // Stops the whole sequence, not just this IDoc, at the first control record without
-            // data records; later IDocs are not returned.
+            // A control record without data records is skipped; later IDocs are still returned.
             if (!dataRecords.ContainsKey(controlRecord.IDocNo))
-                yield break;
+                continue;
 
             yield return ParseIDoc(controlRecord, dataRecords[controlRecord.IDocNo]);
         }

@@ -12,7 +12,7 @@ public interface ISAPTransactionManager
 {
     Eff<TransactionStateRecord> GetOrAddTransaction(string transactionId);
     Eff<TransactionStateRecord> GetTransaction(string transactionId);
-    Eff<Unit> ConfirmTransaction(string transactionId);
+    Eff<Unit> RollbackTransaction(string transactionId);
     Eff<Unit> RemoveTransaction(string transactionId);
 }
 
@@ -32,14 +32,14 @@ public class InMemorySAPTransactionManager : ISAPTransactionManager
             : FailEff<TransactionStateRecord>(RfcError.Error($"Transaction {transactionId} is unknown", RfcRc.RFC_NOT_FOUND));
 
     /// <summary>
-    /// Ends the processing of a known transaction: its extracted data is dropped and it waits to
-    /// be removed, so a later commit of it sends nothing.
+    /// Rolls a known transaction back: its extracted data is dropped and a later commit of it
+    /// fails.
     /// </summary>
-    public Eff<Unit> ConfirmTransaction(string transactionId)
+    public Eff<Unit> RollbackTransaction(string transactionId)
         => GetTransaction(transactionId).Map(transaction =>
         {
             transaction.ExtractedData = HashMap<string, ExtractedIDocData>();
-            transaction.State = TransactionState.AwaitingConfirmation;
+            transaction.State = TransactionState.RolledBack;
             return unit;
         });
 

@@ -78,11 +78,11 @@ public class SimpleInjectorTransactionalRfcHandler : ITransactionalRfcHandler<SA
         using var scope = AsyncScopedLifestyle.BeginScope(_container);
         var transactionManager = scope.GetInstance<ISAPTransactionManager>();
 
-        // Rollback confirms the known transaction instead of removing it, and fails for an unknown
-        // id.
+        // Rollback marks the known transaction rolled back instead of removing it, and fails for an
+        // unknown id.
         return transactionManager.GetTransaction(transactionId)
             .SelectMany(_ =>
-                    transactionManager.ConfirmTransaction(transactionId), (_, _) => RfcRc.RFC_OK)
+                    transactionManager.RollbackTransaction(transactionId), (_, _) => RfcRc.RFC_OK)
             .MapFail(e => e);
     }
 
