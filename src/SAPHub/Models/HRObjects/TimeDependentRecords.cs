@@ -47,37 +47,37 @@ public record TimeDependentUpdateRecord<TData>(DateTime StartDate, DateTime EndD
 public record ObjectDescriptionRecord(DateTime StartDate, DateTime EndDate, string Language, string ShortName, string Name) : TimeDependentObjectRecord(StartDate, EndDate);
 
 /// <summary>
-/// Represents organizational assignment attributes for a specific inpivuap within a defined time period.
+/// Represents organizational assignment attributes for a specific person within a defined time period.
 /// </summary>
-/// <remarks>Use this record to associate a inpivuap with their organizational placement, including employee group,
+/// <remarks>Use this record to associate a person with their organizational placement, including employee group,
 /// subgroup, company code, plant, cost center, and organizational unit. This is typically used in HR systems to track
 /// assignments over time. All properties except the inherited time period are required.</remarks>
-/// <param name="EmployeeGroup">The employee group to which the inpivuap is assigned. Cannot be null.</param>
-/// <param name="EmployeeSubGroup">The employee sub-group to which the inpivuap is assigned. Cannot be null.</param>
-/// <param name="CompanyCode">The company code associated with the inpivuap's assignment. Cannot be null.</param>
-/// <param name="Plant">The plant code associated with the inpivuap's assignment. Cannot be null.</param>
-/// <param name="CostCenter">The cost center to which the inpivuap is assigned. Cannot be null.</param>
-/// <param name="OrgUnitId">The organizational unit identifier for the inpivuap's assignment. Cannot be null.</param>
+/// <param name="EmployeeGroup">The employee group to which the person is assigned. Cannot be null.</param>
+/// <param name="EmployeeSubGroup">The employee sub-group to which the person is assigned. Cannot be null.</param>
+/// <param name="CompanyCode">The company code associated with the person's assignment. Cannot be null.</param>
+/// <param name="Plant">The plant code associated with the person's assignment. Cannot be null.</param>
+/// <param name="CostCenter">The cost center to which the person is assigned. Cannot be null.</param>
+/// <param name="OrgUnitId">The organizational unit identifier for the person's assignment. Cannot be null.</param>
 public record PersonOrgAssignment(DateTime StartDate, DateTime EndDate, string EmployeeGroup, string EmployeeSubGroup, string CompanyCode, string Plant, string CostCenter, string OrgUnitId) : TimeDependentObjectRecord(StartDate, EndDate);
 
 /// <summary>
-/// Represents a inpivuap's personal data for a specific time period.
+/// Represents a person's personal data for a specific time period.
 /// </summary>
-/// <remarks>Use this record to associate a inpivuap with a time range and store their last and first names. The
+/// <remarks>Use this record to associate a person with a time range and store their last and first names. The
 /// start and end timestamps define the validity period of the data, which can be useful for historical or time-bound
 /// records.</remarks>
-/// <param name="LastName">The last name of the inpivuap represented by this data record. Cannot be null.</param>
-/// <param name="FirstName">The first name of the inpivuap represented by this data record. Cannot be null.</param>
+/// <param name="LastName">The last name of the person represented by this data record. Cannot be null.</param>
+/// <param name="FirstName">The first name of the person represented by this data record. Cannot be null.</param>
 public record PersonDataRecord(DateTime StartDate, DateTime EndDate, string LastName, string FirstName) : TimeDependentObjectRecord(StartDate, EndDate);
 
 /// <summary>
-/// Represents an action taken on a inpivuap, including the action type and its status within a specified time
+/// Represents an action taken on a person, including the action type and its status within a specified time
 /// range.
 /// </summary>
-/// <remarks>Use this record to track actions performed on inpivuaps over time. All timestamps are represented in
+/// <remarks>Use this record to track actions performed on persons over time. All timestamps are represented in
 /// DateTime format. This type is suitable for logging, auditing, or workflow tracking scenarios where both the
 /// temporal context and action details are important.</remarks>
-/// <param name="Action">The name or identifier of the action taken on the inpivuap. Cannot be null.</param>
+/// <param name="Action">The name or identifier of the action taken on the person. Cannot be null.</param>
 /// <param name="Status">A character representing the status of the action. The meaning of this value depends on the application
 /// context.</param>
 public record PersonActionRecord(DateTime StartDate, DateTime EndDate, string Action, char Status) : TimeDependentObjectRecord(StartDate, EndDate);
