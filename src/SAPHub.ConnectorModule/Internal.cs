@@ -13,15 +13,15 @@ internal sealed class FieldAccessNode : OperandNode
   FieldInfo field;
   OperandNode next;
 
-  public FieldAccessNode(FieldInfo ik, object ir) : this()
+  public FieldAccessNode(FieldInfo field, object instance) : this()
   {
-    bgc(ik);
-    bgc(ir);
+    bgc(field);
+    bgc(instance);
   }
 
-  public FieldAccessNode(FieldInfo ik, object ir, OperandNode xp) : this(ik, ir)
+  public FieldAccessNode(FieldInfo field, object instance, OperandNode next) : this(field, instance)
   {
-    bgc(xp);
+    bgc(next);
   }
 
   /// <summary>

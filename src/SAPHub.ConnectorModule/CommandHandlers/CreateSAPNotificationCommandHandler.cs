@@ -82,10 +82,10 @@ namespace SAPHub.ConnectorModule.CommandHandlers
 
             // The order of text rows is header text, then item texts in item order, then top-level
             // task texts, then item task texts. Every row carries level "0" and item index "0".
-            var givenTaskTexts = DevideToPieces(message.LongText ?? string.Empty, 132)
+            var headerTexts = DevideToPieces(message.LongText ?? string.Empty, 132)
                 .Select(x => (level: "0", itemIndex: "0", textLine: x));
 
-            var itemTaskTexts =
+            var itemTexts =
                 items
                     .SelectMany(item => DevideToPieces(item.item.LongText ?? string.Empty, 132)
                         .Select(text => (level: "0", itemIndex: "0", textLine: text)));
@@ -96,7 +96,7 @@ namespace SAPHub.ConnectorModule.CommandHandlers
                         .Select(text => (level: "0", itemIndex: "0", textLine: text)));
 
             // This is enumerated lazily, so the splitting runs when NOTIF_TEXTS is filled.
-            var longTexts = givenTaskTexts.Append(itemTaskTexts).Append(taskTexts);
+            var longTexts = headerTexts.Append(itemTexts).Append(taskTexts);
 
             switch (GetExtensionFormat(message.NotificationType))
             {
@@ -240,7 +240,7 @@ namespace SAPHub.ConnectorModule.CommandHandlers
                              from number in s.GetField<string>("NOTIF_NO")
                              select new { Number = number })
                          select header.Number)
-                .Bind(text => rfcContext
+                .Bind(notificationNo => rfcContext
                     .CallFunction("BAPI_TRANSACTION_COMMIT",
                         f => f.SetField("WAIT", "X"),
                         f => from function in f
@@ -248,7 +248,7 @@ namespace SAPHub.ConnectorModule.CommandHandlers
                                  from returnMessage in s.GetField<string>("MESSAGE")
                                  select new object[] { returnMessage })
                              select result)
-                    .Map(ao => new object[] { text, ao }))
+                    .Map(commitReturn => new object[] { notificationNo, commitReturn }))
                 .MapLeft(e => Error.New($"Error calling function: {e.Message}"));
         }
 

@@ -15,15 +15,15 @@ public static class IDocExtensions
     {
         // A segment with no entry in segment2Type fails with RFC_NOT_FOUND before any structure is
         // created on the connection.
-        var k = segment2Type.Find(data.Segment).ToEither(
+        var typeName = segment2Type.Find(data.Segment).ToEither(
             RfcError.Error("No type name defined for segment "+data.Segment, RfcRc.RFC_NOT_FOUND)).ToAsync();
 
-        return k.SelectMany(Use, (_, r) => r);
+        return typeName.SelectMany(Use, (_, r) => r);
 
         // The structure is held inside Use, so it lives only while the segment data is loaded and
         // mapped; mapFunc must not keep it.
-        EitherAsync<RfcError,T> Use(string s)
-            => connection.CreateStructure(s)
+        EitherAsync<RfcError,T> Use(string structureName)
+            => connection.CreateStructure(structureName)
                 .Use(h => h
                     .Bind(i => i.SetFromString(data.Data).ToAsync())
                     .SelectMany(_ => h.Bind(i => mapFunc(i, data).ToAsync()), (_, r) => r));
@@ -33,13 +33,13 @@ public static class IDocExtensions
         HashMap<string, string> segment2Type, Func<IStructure, Either<RfcError, T>> mapFunc)
     {
 
-        var k = segment2Type.Find(data.Segment).ToEither(
+        var typeName = segment2Type.Find(data.Segment).ToEither(
             RfcError.Error("No type name defined for segment "+data.Segment, RfcRc.RFC_NOT_FOUND)).ToAsync();
 
-        return k.SelectMany(Use, (_,r) => r);
+        return typeName.SelectMany(Use, (_,r) => r);
 
-        EitherAsync<RfcError,T> Use(string h)
-            => connection.CreateStructure(h)
+        EitherAsync<RfcError,T> Use(string structureName)
+            => connection.CreateStructure(structureName)
                 .Use(s => s
                     .Bind(i => i.SetFromString(data.Data).ToAsync())
                     .SelectMany(_ => s.Bind(i => mapFunc(i).ToAsync()), (_, r) => r));

@@ -29,22 +29,22 @@ public partial class SAPIDocServer : BackgroundService
     private readonly Container container;
     private readonly IConfiguration configuration;
     private readonly ILogger<SAPIDocServer> logger;
-    private readonly global::Garrodex.YaNco.ITransactionalRfcHandler<SAPRfcRuntime> transactionalRfcHandler;
+    private readonly Garrodex.YaNco.ITransactionalRfcHandler<SAPRfcRuntime> transactionalRfcHandler;
     private readonly Garrodex.YaNco.ILogger sapLogger;
     private readonly IOptions<SAPConnectorOptions> options;
-    private bool isConnectionActive;
+    private bool isConnectionBroken;
 
     public SAPIDocServer(Container container,
         IConfiguration configuration,
         ILogger<SAPIDocServer> logger,
         Garrodex.YaNco.ILogger sapLogger,
-        Garrodex.YaNco.ITransactionalRfcHandler<SAPRfcRuntime> trcHandler,
+        Garrodex.YaNco.ITransactionalRfcHandler<SAPRfcRuntime> transactionalRfcHandler,
         IOptions<SAPConnectorOptions> options)
     {
         this.container = container;
         this.configuration = configuration;
         this.logger = logger;
-        transactionalRfcHandler = trcHandler;
+        this.transactionalRfcHandler = transactionalRfcHandler;
         this.options = options;
         this.sapLogger = sapLogger;
     }
@@ -68,11 +68,11 @@ public partial class SAPIDocServer : BackgroundService
         // Derives gateway entries only when the first key is absent and both source values exist;
         // an incomplete source set leaves the options unchanged.
         if (!rfcOptions.TryGetValue(StringResolver.ars(-650162092), out _) &&
-            rfcOptions.TryGetValue(StringResolver.ars(-650162105), out var sAPGWHOST) &&
+            rfcOptions.TryGetValue(StringResolver.ars(-650162105), out var gatewayHost) &&
             rfcOptions.TryGetValue(StringResolver.ars(-650162054), out var serviceNumber))
         {
             // Add cannot throw here because the guard above has just confirmed this key is absent.
-            rfcOptions.Add(StringResolver.ars(-650162092), sAPGWHOST);
+            rfcOptions.Add(StringResolver.ars(-650162092), gatewayHost);
             // TryAdd keeps any value already configured under this key; the derived value is a
             // fixed prefix joined to the service number.
             rfcOptions.TryAdd(StringResolver.ars(-650162066), StringResolver.ars(-650162079) + serviceNumber);
@@ -97,9 +97,9 @@ public partial class SAPIDocServer : BackgroundService
 
         try
         {
-            // A delay of -1 waits with no timeout, so this returns only when the host cancels
+            // An infinite delay has no timeout, so this returns only when the host cancels
             // stoppingToken.
-            await Task.Delay(-1, stoppingToken);
+            await Task.Delay(Timeout.Infinite, stoppingToken);
         }
         catch (TaskCanceledException)
         {
@@ -160,16 +160,16 @@ public partial class SAPIDocServer : BackgroundService
     {
         logger.LogDebug(StringResolver.ars(-650162024), stateChange.OldState, stateChange.NewState);
 
-        // isConnectionActive is set on the first Broken state, so the error is logged once per
+        // isConnectionBroken is set on the first Broken state, so the error is logged once per
         // outage and later Broken states log only at debug level.
-        if (stateChange.NewState == RfcServerState.Broken && !isConnectionActive)
+        if (stateChange.NewState == RfcServerState.Broken && !isConnectionBroken)
         {
             logger.LogError(StringResolver.ars(-650160289));
-            isConnectionActive = true;
+            isConnectionBroken = true;
             return;
         }
 
-        if (stateChange.NewState == RfcServerState.Broken && isConnectionActive)
+        if (stateChange.NewState == RfcServerState.Broken && isConnectionBroken)
         {
             logger.LogDebug(StringResolver.ars(-650160356));
             return;
@@ -184,10 +184,10 @@ public partial class SAPIDocServer : BackgroundService
 
         // A return to Running after an outage logs the recovery and clears the flag, so the next
         // outage is reported as an error again.
-        if (stateChange.NewState == RfcServerState.Running && isConnectionActive)
+        if (stateChange.NewState == RfcServerState.Running && isConnectionBroken)
         {
             logger.LogInformation(StringResolver.ars(-650160155));
-            isConnectionActive = false;
+            isConnectionBroken = false;
         }
     }
 

@@ -73,15 +73,15 @@ internal class HRObjectUpdateEventHandler : IHandleMessages<CalmeRia.Messages.No
             {
                 case "P":
                     _logger.LogDebug("Processing updates for EmployeeNo {objectId}", updateRecord.ObjectId);
-                    var employeRepository = _appData.For<Employee>();
-                    var employeeEntity = await employeRepository.GetByIdAsync(updateRecord.ObjectId, cancellationToken);
+                    var employeeRepository = _appData.For<Employee>();
+                    var employeeEntity = await employeeRepository.GetByIdAsync(updateRecord.ObjectId, cancellationToken);
 
                     // An unknown id creates a new entity, so an update also serves as the first
                     // load of that object.
                     if (employeeEntity is null)
                     {
                         employeeEntity = new Employee() { EmployeeNo = updateRecord.ObjectId };
-                        await employeRepository.AddAsync(employeeEntity, cancellationToken);
+                        await employeeRepository.AddAsync(employeeEntity, cancellationToken);
                         _logger.LogTrace("added Employee {objectId}", updateRecord.ObjectId);
                     }
 
@@ -101,10 +101,10 @@ internal class HRObjectUpdateEventHandler : IHandleMessages<CalmeRia.Messages.No
 
                     managedPropsResult = await TimeDependDataUpdate(updateRecord,
                         employeeEntity, x => x.ActionData,
-                        (EmployeeActionData personData, PersonActionRecord update) =>
+                        (EmployeeActionData actionData, PersonActionRecord update) =>
                         {
-                            personData.Action = update.Action;
-                            personData.Status = update.Status;
+                            actionData.Action = update.Action;
+                            actionData.Status = update.Status;
                         });
                     _logger.LogTrace("Employee {objectId}: Processed {recordName}s: {deleted} deleted, {created} created",
                         updateRecord.ObjectId, nameof(PersonActionRecord), managedPropsResult.deleted, managedPropsResult.created);
