@@ -73,24 +73,24 @@ namespace SAPHub.ConnectorModule
 
                 var sapSystems = new Dictionary<string, SAPConnectorRole[]>();
 
-                foreach (var outAndInnerDict in manifestSAPSystems)
+                foreach (var system in manifestSAPSystems)
                 {
-                    var innerDictX = outAndInnerDict.Value.ToDictionary(k => k.Key, v => v.Value);
+                    var systemSettings = system.Value.ToDictionary(k => k.Key, v => v.Value);
 
                     // Entries without "sysId" take no part in the uniqueness check.
-                    if (!innerDictX.TryGetValue("sysId", out var sysId))
+                    if (!systemSettings.TryGetValue("sysId", out var sysId))
                         continue;
 
                     var roles = new List<SAPConnectorRole>();
                     // nameof(roles) is the literal key "roles", holding a comma-separated list.
                     // Names are parsed ignoring case, and an empty item, as in "a,,b", fails to
                     // parse and throws.
-                    if (innerDictX.TryGetValue(nameof(roles), out var rolesAsString))
+                    if (systemSettings.TryGetValue(nameof(roles), out var rolesAsString))
                     {
                         foreach (var roleAsString in rolesAsString.Split(','))
                         {
                             if (!Enum.TryParse<SAPConnectorRole>(roleAsString, true, out var role))
-                                throw new Exception($"System '{outAndInnerDict.Key}' contains unknown role '{roleAsString}");
+                                throw new Exception($"System '{system.Key}' contains unknown role '{roleAsString}");
                             roles.Add(role);
                         }
                     }
@@ -143,8 +143,7 @@ namespace SAPHub.ConnectorModule
             // default constructor.
             var typeBuilder = moduleBuilder.DefineType(dynamicSystemNamespace + argument, TypeAttributes.Public);
 
-            var defaultCtor = typeBuilder.CreateType() ?? throw new InvalidOperationException();
-            return defaultCtor;
+            return typeBuilder.CreateType() ?? throw new InvalidOperationException();
         }
 
     }

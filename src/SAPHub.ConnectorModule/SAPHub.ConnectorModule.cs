@@ -106,14 +106,12 @@ namespace SAPHub.ConnectorModule
         private static string AppendData(object data)
         {
             // Reference loops in the logged data are skipped rather than throwing.
-            var r = JsonConvert.SerializeObject(data, new JsonSerializerSettings()
+            return JsonConvert.SerializeObject(data, new JsonSerializerSettings()
             {
                 Converters = { new RfcLogJsonConverter() },
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
                 MaxDepth = 10
             });
-
-            return r;
         }
 
         /// <summary>

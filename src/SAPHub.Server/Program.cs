@@ -64,8 +64,7 @@ namespace SAPHub
 
             // The result is taken before disposal, so it must not depend on services disposed with
             // the host.
-            var result = selectResult(host.Services);
-            return result;
+            return selectResult(host.Services);
         }
     }
 }

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Mvc;
 using CalmeRia.Messages;
 using SAPHub.ApiModule.ApiModel;
 using SAPHub.StateDb;
+using SAPHub.StateDb.Model;
 using Swashbuckle.AspNetCore.Annotations;
 using System.Linq;
 using System.Reflection;
@@ -185,12 +186,12 @@ namespace SAPHub.ApiModule.Controllers
         private readonly StateStoreContext _dbContext;
         private readonly IOperationDispatcher _dispatcher;
         private readonly JsonOptions _jsonOptions;
-        private readonly IStateStoreRepository<SAPHub.StateDb.Model.OperationModel> _repository;
-        private readonly IStateStoreRepository<SAPHub.StateDb.Model.ResultPageModel> _pageRepository;
+        private readonly IStateStoreRepository<OperationModel> _repository;
+        private readonly IStateStoreRepository<ResultPageModel> _pageRepository;
 
-        public OperationsController(IStateStoreRepository<SAPHub.StateDb.Model.OperationModel> repository,
+        public OperationsController(IStateStoreRepository<OperationModel> repository,
             IOperationDispatcher dispatcher, StateStoreContext dbContext, IOptions<JsonOptions> jsonOptions,
-            IStateStoreRepository<SAPHub.StateDb.Model.ResultPageModel> pageRepository)
+            IStateStoreRepository<ResultPageModel> pageRepository)
         {
             _repository = repository;
             _dispatcher = dispatcher;
@@ -215,7 +216,7 @@ namespace SAPHub.ApiModule.Controllers
             var count = await _repository.CountAsync();
             // Skip is Take * (Page - 1), so Page 3 with Take 10 skips 20 rows. Page is used
             // one-based as given.
-            var pagedResult = new PagedResponse<SAPHub.StateDb.Model.OperationModel>(await _repository.ListAsync(
+            var pagedResult = new PagedResponse<OperationModel>(await _repository.ListAsync(
                     new OperationsPaginatedSpec(
                         request.Take
                         * (request.Page - 1),

@@ -31,13 +31,12 @@ namespace SAPHub.ConnectorModule.CommandHandlers
                         {
                             // The query over the two field reads is all-or-nothing: if either read
                             // fails, the whole call ends as Left and no row is returned.
-                            var getDetail = from prtnr in detailStructure.GetField<string>("CO_AREA")
+                            return from prtnr in detailStructure.GetField<string>("CO_AREA")
                                 from bukrs in detailStructure.GetField<string>("COMP_CODE")
                                 select new object[]
                                 {
                                     new {prtnr, bukrs}
                                 };
-                            return getDetail;
                         }))
                 .MapLeft(e=>e.Error)
                 .Map(d => new SingleResult<object>("companyCode", d.Single()));

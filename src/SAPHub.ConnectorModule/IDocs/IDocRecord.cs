@@ -21,7 +21,7 @@ public partial record IDocRecord
 
     public IDocControlRecord Control { get; init; }
 
-    public Seq<IDocDataRecord> Segments => ((IEnumerable<IDocDataRecord>)dataRecordsBySegment.Values).ToSeq();
+    public Seq<IDocDataRecord> Segments => dataRecordsBySegment.Values.ToSeq();
 
     public static IEnumerable<IDocRecord> ParseIDocs(
         (IEnumerable<IDocControlRecord> Controls, IEnumerable<IDocDataRecord> Data) iDocData)
@@ -81,7 +81,7 @@ public partial record IDocRecord
     private IEnumerable<IDocDataRecord> segments(int parentNo)
     {
         if (!structureBySegment.ContainsKey(parentNo))
-            return ((IEnumerable<IDocDataRecord>)Seq.empty<IDocDataRecord>());
+            return Seq.empty<IDocDataRecord>();
 
         var childRecords = structureBySegment[parentNo].Segments;
 

@@ -18,8 +18,6 @@ namespace SAPHub.Bus
 
         public bool ShouldFailFast(string messageId, Exception exception)
         {
-            var inner = exception.InnerException;
-
             return _failFastChecker.ShouldFailFast(messageId, exception);
         }
     }
